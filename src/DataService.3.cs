@@ -8,7 +8,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Data.OleDb;
 using System.Data.OracleClient;
-using Midlib;
 using Rings;
 using Towers;
 
@@ -16,9 +15,6 @@ namespace GlobalService
 {
     public partial class DataService : WebService
     {
-        private string DatabaseVersion = "";
-        private string strDb = "";
-        public SecurityContext secureCtx;
         public static string strConn = "";
 
         #region 病志保存

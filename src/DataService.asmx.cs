@@ -11,7 +11,6 @@ namespace GlobalService {
 	using System.Web.Services;
 	using System.Web.Services.Protocols;
 	using System.ComponentModel.Design;
-	using MyWebFramework;
 	/// <summary>
 	///     该文档实体为数据服务的Web Services。
 	///     主要提供历史数据Web提交功能，也包括附加功能。

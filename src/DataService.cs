@@ -162,6 +162,44 @@ namespace GlobalService
 
 		Towers.DataService RelayService = new Towers.DataService();
 
+		public DataService()
+		{
+			InitializeComponent();
+			//读取ServiceOptions.xml的设置，缺少的属性保留初始值
+			XmlNode opt = this.ServiceOptions();
+			if(opt.Attributes["Database.Version"]!=null)
+				DatabaseVersion = opt.Attributes["Database.Version"].Value;
+			if(opt.Attributes["Database.Name"]!=null)
+				strDb = opt.Attributes["Database.Name"].Value;
+			if(opt.Attributes["Database.PatientTable"]!=null)
+				strTable = opt.Attributes["Database.PatientTable"].Value;
+			if(opt.Attributes["Security.PasswordReadable"]!=null)
+				PasswordReadableType = opt.Attributes["Security.PasswordReadable"].Value;
+			if(opt.Attributes["LogIn.LockInterval"]!=null)
+			{
+				//"X"不锁定，否则为锁定的分钟数
+				LogInLockIntervalType = opt.Attributes["LogIn.LockInterval"].Value;
+				if(LogInLockIntervalType!="X")
+					LogInLockSpan = TimeSpan.FromMinutes(double.Parse(LogInLockIntervalType, System.Globalization.CultureInfo.InvariantCulture));
+			}
+			if(opt.Attributes["LogIn.UniqueClient"]!=null)
+				UniqueClientType = opt.Attributes["LogIn.UniqueClient"].Value;
+			if(opt.Attributes["LogIn.UniqueClientDivisions"]!=null)
+				UniqueClientDivisions = opt.Attributes["LogIn.UniqueClientDivisions"].Value.Split(',');
+			if(opt.Attributes["DrugStorage.Checking"]!=null)
+				DrugStorageChecking = opt.Attributes["DrugStorage.Checking"].Value.ToUpper()=="TRUE";
+			if(opt.Attributes["DrugStorage.ServerType"]!=null)
+				DrugStorageServerType = opt.Attributes["DrugStorage.ServerType"].Value;
+			if(opt.Attributes["DrugStorage.ConnectionString"]!=null)
+				DrugStorageConnectionString = opt.Attributes["DrugStorage.ConnectionString"].Value;
+			if(opt.Attributes["DrugStorage.SQL"]!=null)
+				DrugStorageSQL = opt.Attributes["DrugStorage.SQL"].Value;
+			if(opt.Attributes["FeeGathering.Checking"]!=null)
+				FeeGatheringChecking = opt.Attributes["FeeGathering.Checking"].Value.ToUpper()=="TRUE";
+			if(opt.Attributes["FeeGathering.SQL"]!=null)
+				FeeGatheringSQL = opt.Attributes["FeeGathering.SQL"].Value;
+		}
+
 		private void InitializeComponent()
 		{
 		}
@@ -419,6 +457,99 @@ namespace GlobalService
 			}
 			
 		}
+
+		/// <summary>
+		/// 服务设置：应用程序目录下ServiceOptions.xml的根元素，文件不存在时为空元素。
+		/// </summary>
+		private XmlNode ServiceOptions()
+		{
+			XmlDocument doc = new XmlDocument();
+			string file = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServiceOptions.xml");
+			if (!System.IO.File.Exists(file))
+				return doc.CreateElement("ServiceOptions");
+			doc.Load(file);
+			return doc.DocumentElement;
+		}
+
+		/// <summary>
+		/// 数据库服务器、用户名和密码，设置中没有Database.Server时返回false。
+		/// </summary>
+		private bool GetUserAndPsw(ref string strServer, ref string strUser, ref string strPswd)
+		{
+			XmlNode opt = this.ServiceOptions();
+			if (opt.Attributes["Database.Server"] == null)
+				return false;
+			strServer = opt.Attributes["Database.Server"].Value;
+			strUser = "sa";
+			strPswd = "";
+			if (opt.Attributes["Database.User"] != null)
+				strUser = opt.Attributes["Database.User"].Value;
+			if (opt.Attributes["Database.Password"] != null)
+				strPswd = opt.Attributes["Database.Password"].Value;
+			return true;
+		}
+
+		/// <summary>
+		/// 取得数据库连接参数，并以SOAP头的用户登录；返回MyLogin的结果，0才可继续。
+		/// </summary>
+		private int InnerLogin(ref string strServer, ref string strUser, ref string strPswd)
+		{
+			if (!GetUserAndPsw(ref strServer, ref strUser, ref strPswd))
+			{
+				strServer = ".";
+				strUser = "sa";
+				strPswd = "";
+			}
+			return MyLogin("It's a joke!");
+		}
+
+		/// <summary>
+		/// 询问加密狗(许可证检查)。
+		/// </summary>
+		private bool VerifyPassword()
+		{
+			return ProtectionKey.Verify();
+		}
+
+		/// <summary>
+		/// 密码编码，空串仍为空串。
+		/// </summary>
+		private string UHIDCoded(string strSource)
+		{
+			if (strSource == null || strSource == "")
+				return "";
+			return encrypt.Encrypt(strSource);
+		}
+
+		/// <summary>
+		/// 密码解码，不是编码文本时返回空串。
+		/// </summary>
+		private string UHIDDecoded(string strSource)
+		{
+			try
+			{
+				return encrypt.Decrypt(strSource);
+			}
+			catch
+			{
+				return "";
+			}
+		}
+
+		/// <summary>
+		/// 在应用程序目录下的Error.log追加一行带日期的错误信息，不抛出异常。
+		/// </summary>
+		private void WriteError(string strError)
+		{
+			try
+			{
+				System.IO.File.AppendAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Error.log"),
+					DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + strError + Environment.NewLine);
+			}
+			catch
+			{
+			}
+		}
 		#endregion
 
 
@@ -492,6 +623,192 @@ namespace GlobalService
 
 
 
+		#endregion
+
+		#region 单据辅助
+		//------------------------------------------------------------
+
+		private string SetSybaseTextSize(string strSql)
+		{
+			return "SET TEXTSIZE 2147483647 " + strSql;
+		}
+
+		private void DbConnectionClose(OleDbConnection connection, OleDbCommand command, OleDbDataReader reader)
+		{
+			if (reader != null)
+				reader.Close();
+			if (command != null)
+				command.Dispose();
+			if (connection != null)
+			{
+				connection.Close();
+				connection.Dispose();
+			}
+		}
+
+		/// <summary>
+		/// 在本服务的数据库上执行一条SQL，SELECT的结果加入ds。
+		/// 返回值意义 0成功1连接失败2执行失败
+		/// </summary>
+		private int CommonSql(string strSql, ref DataSet ds)
+		{
+			string strServer = "";
+			string strUser = "";
+			string strPswd = "";
+			if (!GetUserAndPsw(ref strServer, ref strUser, ref strPswd))
+			{
+				strServer = ".";
+				strUser = "sa";
+				strPswd = "";
+			}
+			string connectionString = "";
+			if (DatabaseVersion == "SQL_SERVER")
+				connectionString = "PROVIDER=SQLOLEDB;Data Source=" + strServer + "; Initial Catalog=" + strDb + ";User ID=" + strUser + ";Password=" + strPswd + ";";
+			else if (DatabaseVersion == "ORACLE")
+				connectionString = "Provider=OraOLEDB.Oracle.1;User ID=" + strUser + ";Data Source=" + strServer + ";Password=" + strPswd + ";";
+			else if (DatabaseVersion == "SYBASE")
+				connectionString = "PROVIDER=ASEOLEDB;Data Source=" + strServer + "; Initial Catalog=" + strDb + ";User ID=" + strUser + ";Password=" + strPswd + ";";
+			OleDbConnection connection = null;
+			OleDbCommand command = null;
+			try
+			{
+				connection = new OleDbConnection(connectionString);
+				connection.Open();
+			}
+			catch
+			{
+				DbConnectionClose(connection, command, null);
+				return 1;
+			}
+			try
+			{
+				command = new OleDbCommand(strSql, connection);
+				new OleDbDataAdapter(command).Fill(ds);
+			}
+			catch
+			{
+				DbConnectionClose(connection, command, null);
+				return 2;
+			}
+			DbConnectionClose(connection, command, null);
+			return 0;
+		}
+
+		private byte[] StringToImageByte(string strSource)
+		{
+			return UnicodeConverter.GetBytes(strSource);
+		}
+
+		/// <summary>
+		/// 文本转成SQL的二进制常量0x…，空串仍为空串。
+		/// </summary>
+		private string StringToImage(string strSource)
+		{
+			if (strSource == null || strSource == "")
+				return "";
+			return "0x" + BitConverter.ToString(StringToImageByte(strSource)).Replace("-", "");
+		}
+
+		private string ImageToString(object objImage)
+		{
+			if (objImage == null || objImage == DBNull.Value)
+				return "";
+			if (objImage is byte[])
+				return UnicodeConverter.GetString((byte[])objImage);
+			return objImage.ToString();
+		}
+
+		/// <summary>
+		/// 签名级别，未知的级别为0。
+		/// </summary>
+		private int RankValuating(string strDegree)
+		{
+			switch (strDegree)
+			{
+				case "住院医师":
+					return 1;
+				case "主治医师":
+					return 2;
+				case "副主任医师":
+					return 3;
+				case "主任医师":
+					return 4;
+				default:
+					return 0;
+			}
+		}
+
+		/// <summary>
+		/// 检查一行药品(NAMED，或ITEM的每个SUBITEM)的库存：没有记录时Result为无库存，
+		/// 库存少于TotalDosage时为库存不足，否则从库存中减去用量并清空Result。
+		/// </summary>
+		private void CheckCycle(XmlNode row, DataTable stock)
+		{
+			XmlNodeList drugs;
+			if (row.Name == "NAMED")
+				drugs = row.SelectNodes(".");
+			else if (row.Name == "ITEM")
+				drugs = row.SelectNodes("SUBITEM");
+			else
+				return;
+			double need = 0;
+			if (row.Attributes["TotalDosage"] != null)
+				double.TryParse(row.Attributes["TotalDosage"].Value, out need);
+			foreach (XmlNode drug in drugs)
+			{
+				string code = drug.SelectSingleNode("Code").InnerText.Trim();
+				XmlNode result = drug.SelectSingleNode("Result");
+				DataRow found = null;
+				foreach (DataRow stockRow in stock.Rows)
+					if (stockRow["代码"].ToString().Trim() == code)
+					{
+						found = stockRow;
+						break;
+					}
+				if (found == null)
+				{
+					result.InnerText = "无库存";
+					continue;
+				}
+				double have = Convert.ToDouble(found["库存"]);
+				if (have < need)
+				{
+					result.InnerText = "库存不足";
+					continue;
+				}
+				found["库存"] = have - need;
+				result.InnerText = "";
+			}
+		}
+
+		/// <summary>
+		/// 住院单据保存后的费用汇总：FeeGathering.Checking为TRUE时，在同一连接上执行FeeGathering.SQL，
+		/// 其中的?依次为Titles[0]、Titles[1]……；失败只记入Error.log，不影响已保存的单据。
+		/// </summary>
+		private void HospitalStatisticGathering(string[] Titles, string FormatString, OleDbConnection conn, OleDbCommand cmd)
+		{
+			if (!FeeGatheringChecking)
+				return;
+			OleDbCommand gathering = null;
+			try
+			{
+				gathering = new OleDbCommand(FeeGatheringSQL, conn);
+				int marks = FeeGatheringSQL.Split('?').Length - 1;
+				for (int i = 0; i < marks; i++)
+				{
+					OleDbParameter param = new OleDbParameter("@ParaTitle" + i.ToString(), OleDbType.VarWChar);
+					param.Value = Titles[i];
+					gathering.Parameters.Add(param);
+				}
+				gathering.ExecuteNonQuery();
+			}
+			catch (Exception ex)
+			{
+				WriteError("HospitalStatisticGathering-->" + ex.ToString());
+			}
+			if (gathering != null)
+				gathering.Dispose();
+		}
 		#endregion
 	}
 }

@@ -7,10 +7,8 @@ namespace GlobalService
     using System.Runtime.Serialization.Formatters.Binary;
 
     using Rings;
-    using MiddleLibrary;
     using WebPlugIn;
 
-    using MsmInterface;
 
     using System.Web.Services.Protocols;
 

@@ -210,7 +210,7 @@ namespace GlobalService
                 {
 
                     comm.CommandText = "SELECT MEDIC_SETTINGS, MEDIC_TOOLS, MEDIC_CURES, MEDIC_ASSISTANT FROM MEDIC_BASE WHERE UMID=:UMID FOR UPDATE";
-                    comm.Parameters.AddWithValue("UMID", UMID ?? "");
+                    comm.Parameters.Add("UMID", UMID ?? "");
                     dr = comm.ExecuteReader();
                     dr.Read();
                     if (!dr.HasRows)
