@@ -653,6 +653,39 @@ namespace GlobalService
                       + " ,LASTTIMEUNIT,REMARK,ENDTIME,EXECUTOR_ID,EXECUTOR,EXECUTETIME,RESEANTYPE,RESEAN) "
                       + " VALUES(?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?)";
             dataTable = new DataTable();
+            // UHID and DATE_VALIDATED come from the arguments, every other column from the
+            // attribute of the same name on the root element of context (DBNull when absent),
+            // in the order of the INSERT column list.
+            string[] columns = SqlString.Substring(SqlString.IndexOf('(') + 1, SqlString.IndexOf(')') - SqlString.IndexOf('(') - 1).Split(',');
+            try
+            {
+                xmlDocA.LoadXml(context);
+                DbConnection.Open();
+                DbCommand = new OleDbCommand(SqlString, DbConnection);
+                foreach (string column in columns)
+                {
+                    string name = column.Trim();
+                    XmlAttribute attribute = xmlDocA.DocumentElement.Attributes[name];
+                    param = new OleDbParameter("@Para" + name, OleDbType.VarWChar);
+                    if (name == "UHID")
+                        param.Value = uhid;
+                    else if (name == "DATE_VALIDATED")
+                        param.Value = dateValidated;
+                    else if (attribute != null)
+                        param.Value = attribute.Value;
+                    else
+                        param.Value = DBNull.Value;
+                    DbCommand.Parameters.Add(param);
+                }
+                DbCommand.ExecuteNonQuery();
+            }
+            catch (Exception ex)
+            {
+                DbConnectionClose(DbConnection, DbCommand, null);
+                WriteError("PathsSaveAdvice-->" + ex.ToString());
+                return 2;
+            }
+            DbConnectionClose(DbConnection, DbCommand, null);
             return 0;
             #endregion
         }
@@ -663,7 +696,42 @@ namespace GlobalService
         {
             if (context.Equals(string.Empty))
                 return 0;
+            if (secureCtx.userId == null || strConn.Equals(string.Empty))
+                return 15;
 
+            // RESEANTYPE and RESEAN of the advice rows of uhid and dateValidated take the
+            // attributes of those names on the root element of context.
+            OleDbConnection DbConnection = null;
+            OleDbCommand DbCommand = null;
+            try
+            {
+                XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.LoadXml(context);
+                DbConnection = new OleDbConnection(strConn);
+                DbConnection.Open();
+                DbCommand = new OleDbCommand("UPDATE CLINICAL_ADVICE SET RESEANTYPE = ?, RESEAN = ? WHERE (UHID = ?) AND (DATE_VALIDATED = ?)", DbConnection);
+                XmlAttributeCollection attributes = xmlDoc.DocumentElement.Attributes;
+                OleDbParameter param = new OleDbParameter("@ParaReseanType", OleDbType.VarWChar);
+                param.Value = attributes["RESEANTYPE"] == null ? (object)DBNull.Value : attributes["RESEANTYPE"].Value;
+                DbCommand.Parameters.Add(param);
+                param = new OleDbParameter("@ParaResean", OleDbType.VarWChar);
+                param.Value = attributes["RESEAN"] == null ? (object)DBNull.Value : attributes["RESEAN"].Value;
+                DbCommand.Parameters.Add(param);
+                param = new OleDbParameter("@ParaUHID", OleDbType.VarWChar);
+                param.Value = uhid;
+                DbCommand.Parameters.Add(param);
+                param = new OleDbParameter("@ParaValidated", OleDbType.VarWChar);
+                param.Value = dateValidated;
+                DbCommand.Parameters.Add(param);
+                DbCommand.ExecuteNonQuery();
+            }
+            catch (Exception ex)
+            {
+                DbConnectionClose(DbConnection, DbCommand, null);
+                WriteError("PathsSaveResean-->" + ex.ToString());
+                return 2;
+            }
+            DbConnectionClose(DbConnection, DbCommand, null);
             return 1;
         }
 
