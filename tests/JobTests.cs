@@ -233,9 +233,9 @@ namespace GlobalService.Tests
 		public void PathsInit_opens_the_saved_path()
 		{
 			SavePath(Licensed());
-			string uhid = null, validated = null, pathName = null, createDate = null;
-			XmlNode ruler = null, depot = null, resean = null;
-			Assert.Equal(1, Licensed().PathsInit("42", "2026-03-01", ref uhid, ref validated, ref pathName, ref createDate, ref ruler, ref depot, ref resean));
+			string pathName;
+			XmlNode ruler, depot;
+			Assert.Equal(1, OpenPath(Licensed(), "42", out pathName, out ruler, out depot));
 			Assert.Equal("路径A", pathName);
 			Assert.Equal("入院", ruler.SelectSingleNode("Step/@Name").Value);
 			Assert.Equal("D1", depot.SelectSingleNode("Drug/@Code").Value);

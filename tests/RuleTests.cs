@@ -117,9 +117,9 @@ namespace GlobalService.Tests
 		public void PathsInit_answers_0_when_no_path_matches()
 		{
 			SavePath(Licensed());
-			string uhid = null, validated = null, pathName = null, createDate = null;
-			XmlNode ruler = null, depot = null, resean = null;
-			Assert.Equal(0, Licensed().PathsInit("142", "2026-03-01", ref uhid, ref validated, ref pathName, ref createDate, ref ruler, ref depot, ref resean));
+			string pathName;
+			XmlNode ruler, depot;
+			Assert.Equal(0, OpenPath(Licensed(), "142", out pathName, out ruler, out depot));
 		}
 	}
 }

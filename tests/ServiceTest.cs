@@ -122,12 +122,23 @@ namespace GlobalService.Tests
 		/// </summary>
 		protected static int SavePath(DataService service)
 		{
-			string uhid = null, validated = null, pathName = null, createDate = null;
-			XmlNode ruler = null, depot = null, resean = null;
-			service.PathsInit("42", "2026-03-01", ref uhid, ref validated, ref pathName, ref createDate, ref ruler, ref depot, ref resean);
+			string pathName;
+			XmlNode ruler, depot;
+			OpenPath(service, "42", out pathName, out ruler, out depot);
 			string[] titles = { "路径", "入径记录", "男", "45", "12床", "0", "临床路径", "G-1", "AG1", "A1", "U1", "张医生", "感冒", "", "<Depot><Drug Code=\"D1\"/></Depot>" };
 			return service.SavePaths("CLINICAL_", titles, "<ClinicalPaths><Step Name=\"入院\"/></ClinicalPaths>", "", "P001", Validated,
 				",42,", "2026-03-01 08:00:00", "路径A", "2026-03-01 08:30:00", true);
+		}
+
+		/// <summary>PathsInit for the ids, from 2026-03-01 on.</summary>
+		protected static int OpenPath(DataService service, string ids, out string pathName, out XmlNode ruler, out XmlNode depot)
+		{
+			string uhid = null, validated = null, createDate = null;
+			XmlNode resean = null;
+			pathName = null;
+			ruler = null;
+			depot = null;
+			return service.PathsInit(ids, "2026-03-01", ref uhid, ref validated, ref pathName, ref createDate, ref ruler, ref depot, ref resean);
 		}
 	}
 }
