@@ -51,7 +51,7 @@ namespace GlobalService
             CAInt = CommonSql(strSql, ref ds);
             if (ds.Tables.Count == 0 || ds.Tables[0].Rows.Count <= 0) return CAInt;
             strSharer = ds.Tables[0].Rows[0][0].ToString();
-            strSharer = strSharer.Replace(UserName, "");
+            strSharer = ("," + strSharer + ",").Replace("," + UserName + ",", ",");
             strSharer = strSharer.Replace(",,", ",");
             if (strSharer.StartsWith(",")) strSharer = strSharer.Substring(1);
             if (strSharer.EndsWith(",")) strSharer = strSharer.Substring(0, strSharer.Length - 1);
@@ -246,6 +246,7 @@ namespace GlobalService
             string strTableName = "";
             string strCanceleTableName = "";
             OleDbParameter olePara = null;
+            OleDbTransaction MyDbTrans = null;
             try
             {
                 strYear = DateTime.Parse(CancelValidated).Year.ToString();
@@ -321,8 +322,18 @@ namespace GlobalService
                 if(DatabaseVersion=="SQL_SERVER")strSqlCmd = @"CREATE TABLE [" + strCanceleTableName + @"] ([UHID] [varchar] (50) NOT NULL, [DATE_VALIDATED] [datetime] NOT NULL, [FORM] [image] NULL, [TYPE] [varchar] (50) NULL, [TITLE_TEXT] [varchar] (50) NULL, [TITLE_SEX] [varchar] (10) NULL, [TITLE_AGE] [varchar] (10) NULL, [TITLE_BEDNO] [varchar] (100) NULL, [IDS] [varchar] (200) NULL, [DONE] [tinyint] NULL, [DIAGNOSES] [varchar] (200) NULL, [SCOPE] [varchar] (500) NULL, [SHARE] [varchar] (500) NULL, [DATE_REGISTER] [datetime] NULL, [DATE_ARRIVE] [datetime] NULL, [DATE_SAVE] [datetime] NULL)";
                 else if(DatabaseVersion=="ORACLE") strSqlCmd = @"CREATE TABLE " + strCanceleTableName + @" (UHID varchar2 (50)  NOT NULL, DATE_VALIDATED date NOT NULL, FORM blob NULL, TYPE varchar2 (50)  NULL, TITLE_TEXT varchar2 (50)  NULL, TITLE_SEX varchar2 (10)  NULL, TITLE_AGE varchar2 (10)  NULL, TITLE_BEDNO varchar2 (100)  NULL, IDS varchar2 (200)  NULL, DONE number NULL, DIAGNOSES varchar2 (200)  NULL, SCOPE varchar2 (500)  NULL, ""SHARE"" varchar2 (500)  NULL, DATE_REGISTER date NULL, DATE_ARRIVE date NULL, DATE_SAVE date NULL)";
                 else if (DatabaseVersion == "SYBASE") strSqlCmd = @"CREATE TABLE [" + strCanceleTableName + @"] ([UHID] [varchar] (50) NOT NULL, [DATE_VALIDATED] [datetime] NOT NULL, [FORM] [image] NULL, [TYPE] [varchar] (50) NULL, [TITLE_TEXT] [varchar] (50) NULL, [TITLE_SEX] [varchar] (10) NULL, [TITLE_AGE] [varchar] (10) NULL, [TITLE_BEDNO] [varchar] (100) NULL, [IDS] [varchar] (200) NULL, [DONE] [tinyint] NULL, [DIAGNOSES] [varchar] (200) NULL, [SCOPE] [varchar] (500) NULL, [SHARE] [varchar] (500) NULL, [DATE_REGISTER] [datetime] NULL, [DATE_ARRIVE] [datetime] NULL, [DATE_SAVE] [datetime] NULL)";
-                MyDbCom = new OleDbCommand(strSqlCmd, MyDbCon);
-                MyDbCom.ExecuteNonQuery();
+                try
+                {
+                    MyDbCom = new OleDbCommand(strSqlCmd, MyDbCon);
+                    MyDbCom.ExecuteNonQuery();
+                }
+                catch
+                {
+                    if (MyDbCom != null) MyDbCom.Dispose();
+                    MyDbCon.Close();
+                    MyDbCon.Dispose();
+                    return 2;
+                }
             }
 
             //举例:INSERT INTO HOSPITAL_CANCELED(UHID,DATE_VALIDATED,FORM,TITLE_TEXT,TITLE_SEX,TITLE_AGE,TITLE_BEDNO,IDS,DONE,DIAGNOSES,SCOPE,SHARE,DATE_REGISTER,DATE_ARRIVE,DATE_SAVE) 
@@ -332,8 +343,10 @@ namespace GlobalService
             strSqlCmd = String.Format(strSqlCmd, strCanceleTableName, strTableName);
             try
             {
-                //插入同表单据
+                //插入同表单据，与下面的删除一起提交；出错时关闭连接即回滚
+                MyDbTrans = MyDbCon.BeginTransaction();
                 MyDbCom = new OleDbCommand(strSqlCmd, MyDbCon);
+                MyDbCom.Transaction = MyDbTrans;
                 //参数UHID
                 olePara = new OleDbParameter("ParamUHID", OleDbType.VarChar);
                 olePara.Value = CancelUHID;
@@ -349,6 +362,7 @@ namespace GlobalService
                 strSqlCmd = String.Format(strSqlCmd, strTableName);
                 //创建执行命令
                 MyDbCom = new OleDbCommand(strSqlCmd, MyDbCon);
+                MyDbCom.Transaction = MyDbTrans;
                 //参数UHID
                 olePara = new OleDbParameter("ParamUHID", OleDbType.VarChar);
                 olePara.Value = CancelUHID;
@@ -358,6 +372,7 @@ namespace GlobalService
                 olePara.Value = CancelValidated;
                 MyDbCom.Parameters.Add(olePara);
                 MyDbCom.ExecuteNonQuery();
+                MyDbTrans.Commit();
             }
             catch
             {
@@ -428,6 +443,8 @@ namespace GlobalService
             else if (RecordClassific == RecordType.EMERGENCY.ToString()) strCanceleTableName = "EMERGENCY_CANCELED";
             else if (RecordClassific == RecordType.HOSPITAL.ToString()) strCanceleTableName = "HOSPITAL_CANCELED";
             else if (RecordClassific == RecordType.HEALTH.ToString()) strCanceleTableName = "HEALTH_CANCELED";
+            else if (RecordClassific == RecordType.MISCELLANEOUS.ToString()) strCanceleTableName = "MISCELLANEOUS_CANCELED";
+            else if (RecordClassific == RecordType.NURSE.ToString()) strCanceleTableName = "Nurse_CANCELED";
 
             //Select UHID, DATE_VALIDATED, TYPE, TITLE_TEXT, TITLE_SEX, TITLE_AGE, TITLE_BEDNO, IDS, DONE, DIAGNOSES FROM HOSPITAL_CANCELED
             strSqlCmd = String.Format("SELECT UHID, DATE_VALIDATED, TYPE, TITLE_TEXT, TITLE_SEX, TITLE_AGE, TITLE_BEDNO, IDS, DONE, DIAGNOSES, TYPE AS FIRST FROM {0} ORDER BY DATE_VALIDATED DESC", strCanceleTableName);
@@ -443,8 +460,18 @@ namespace GlobalService
                 if(DatabaseVersion=="SQL_SERVER") strSqlCmd = @"CREATE TABLE [" + strCanceleTableName + @"] ([UHID] [varchar] (50) NOT NULL, [DATE_VALIDATED] [datetime] NOT NULL, [FORM] [image] NULL, [TYPE] [varchar] (50) NULL, [TITLE_TEXT] [varchar] (50) NULL, [TITLE_SEX] [varchar] (10) NULL, [TITLE_AGE] [varchar] (10) NULL, [TITLE_BEDNO] [varchar] (100) NULL, [IDS] [varchar] (200) NULL, [DONE] [tinyint] NULL, [DIAGNOSES] [varchar] (200) NULL, [SCOPE] [varchar] (500) NULL, [SHARE] [varchar] (500) NULL, [DATE_REGISTER] [datetime] NULL, [DATE_ARRIVE] [datetime] NULL, [DATE_SAVE] [datetime] NULL)";
                 else if(DatabaseVersion=="ORACLE") strSqlCmd = @"CREATE TABLE " + strCanceleTableName + @" (UHID varchar2 (50)  NOT NULL, DATE_VALIDATED date NOT NULL, FORM blob NULL, TYPE varchar2 (50)  NULL, TITLE_TEXT varchar2 (50)  NULL, TITLE_SEX varchar2 (10)  NULL, TITLE_AGE varchar2 (10)  NULL, TITLE_BEDNO varchar2 (100)  NULL, IDS varchar2 (200)  NULL, DONE number NULL, DIAGNOSES varchar2 (200)  NULL, SCOPE varchar2 (500)  NULL, ""SHARE"" varchar2 (500)  NULL, DATE_REGISTER date NULL, DATE_ARRIVE date NULL, DATE_SAVE date NULL)";
                 else if (DatabaseVersion == "SYBASE") strSqlCmd = @"CREATE TABLE [" + strCanceleTableName + @"] ([UHID] [varchar] (50) NOT NULL, [DATE_VALIDATED] [datetime] NOT NULL, [FORM] [image] NULL, [TYPE] [varchar] (50) NULL, [TITLE_TEXT] [varchar] (50) NULL, [TITLE_SEX] [varchar] (10) NULL, [TITLE_AGE] [varchar] (10) NULL, [TITLE_BEDNO] [varchar] (100) NULL, [IDS] [varchar] (200) NULL, [DONE] [tinyint] NULL, [DIAGNOSES] [varchar] (200) NULL, [SCOPE] [varchar] (500) NULL, [SHARE] [varchar] (500) NULL, [DATE_REGISTER] [datetime] NULL, [DATE_ARRIVE] [datetime] NULL, [DATE_SAVE] [datetime] NULL)";
-                MyDbCom = new OleDbCommand(strSqlCmd, MyDbCon);
-                MyDbCom.ExecuteNonQuery();
+                try
+                {
+                    MyDbCom = new OleDbCommand(strSqlCmd, MyDbCon);
+                    MyDbCom.ExecuteNonQuery();
+                }
+                catch
+                {
+                    if (MyDbCom != null) MyDbCom.Dispose();
+                    MyDbCon.Close();
+                    MyDbCon.Dispose();
+                    return 2;
+                }
             }
             if (MyDbCom != null) MyDbCom.Dispose();
             MyDbCon.Close();
@@ -484,6 +511,7 @@ namespace GlobalService
             string strTableName = "";
             string strCanceleTableName = "";
             OleDbParameter olePara = null;
+            OleDbTransaction MyDbTrans = null;
             try
             {
                 strYear = DateTime.Parse(CancelValidated).Year.ToString();
@@ -526,14 +554,26 @@ namespace GlobalService
                 strTableName = "HEALTH_" + strYear;
                 strCanceleTableName = "HEALTH_CANCELED";
             }
+            else if (RecordClassific == RecordType.MISCELLANEOUS.ToString())
+            {
+                strTableName = "MISCELLANEOUS_" + strYear;
+                strCanceleTableName = "MISCELLANEOUS_CANCELED";
+            }
+            else if (RecordClassific == RecordType.NURSE.ToString())
+            {
+                strTableName = "Nurse_" + strYear;
+                strCanceleTableName = "Nurse_CANCELED";
+            }
 
             //insert from到相应的单据账户
             strSqlCmd = "INSERT INTO {0} (UHID,DATE_VALIDATED,FORM,TITLE_TEXT,TITLE_SEX,TITLE_AGE,TITLE_BEDNO,IDS,DONE,DIAGNOSES,SCOPE,SHARE,DATE_REGISTER,DATE_ARRIVE,DATE_SAVE) SELECT UHID,DATE_VALIDATED,FORM,TITLE_TEXT,TITLE_SEX,TITLE_AGE,TITLE_BEDNO,IDS,DONE,DIAGNOSES,SCOPE,SHARE,DATE_REGISTER,DATE_ARRIVE,DATE_SAVE FROM {1} WHERE (UHID = ?) AND (DATE_VALIDATED = ?)";
             strSqlCmd = String.Format(strSqlCmd, strTableName, strCanceleTableName);
             try
             {
-                //插入同表单据
+                //插入同表单据，与下面的删除一起提交；出错时关闭连接即回滚
+                MyDbTrans = MyDbCon.BeginTransaction();
                 MyDbCom = new OleDbCommand(strSqlCmd, MyDbCon);
+                MyDbCom.Transaction = MyDbTrans;
                 //参数UHID
                 olePara = new OleDbParameter("ParamUHID", OleDbType.VarChar);
                 olePara.Value = CancelUHID;
@@ -549,6 +589,7 @@ namespace GlobalService
                 strSqlCmd = String.Format(strSqlCmd, strCanceleTableName);
                 //创建执行命令
                 MyDbCom = new OleDbCommand(strSqlCmd, MyDbCon);
+                MyDbCom.Transaction = MyDbTrans;
                 //参数UHID
                 olePara = new OleDbParameter("ParamUHID", OleDbType.VarChar);
                 olePara.Value = CancelUHID;
@@ -558,6 +599,7 @@ namespace GlobalService
                 olePara.Value = CancelValidated;
                 MyDbCom.Parameters.Add(olePara);
                 MyDbCom.ExecuteNonQuery();
+                MyDbTrans.Commit();
             }
             catch
             {

@@ -59,6 +59,13 @@ namespace System.Data.OleDb
 			Inner = connection;
 		}
 
+		public OleDbTransaction BeginTransaction()
+		{
+			if (Inner == null)
+				throw new InvalidOperationException("The connection is not open.");
+			return new OleDbTransaction(Inner.BeginTransaction());
+		}
+
 		public void Close()
 		{
 			if (Inner != null)
@@ -95,6 +102,8 @@ namespace System.Data.OleDb
 
 		public CommandType CommandType { get; set; }
 
+		public OleDbTransaction Transaction { get; set; }
+
 		public OleDbParameterCollection Parameters
 		{
 			get { return parameters; }
@@ -124,6 +133,8 @@ namespace System.Data.OleDb
 				throw new InvalidOperationException("The command needs an open connection.");
 			SqliteCommand command = Connection.Inner.CreateCommand();
 			command.CommandText = Rewrite(CommandText);
+			if (Transaction != null)
+				command.Transaction = Transaction.Inner;
 			foreach (OleDbParameter parameter in parameters)
 			{
 				SqliteParameter bound = command.CreateParameter();
@@ -183,6 +194,22 @@ namespace System.Data.OleDb
 			while (limits.Count > 0)
 				output.Append(" LIMIT ").Append(limits.Pop().Value);
 			return output.ToString();
+		}
+	}
+
+	/// <summary>A transaction of the connection; closing the connection rolls back what is not committed.</summary>
+	public class OleDbTransaction
+	{
+		internal SqliteTransaction Inner;
+
+		internal OleDbTransaction(SqliteTransaction inner)
+		{
+			Inner = inner;
+		}
+
+		public void Commit()
+		{
+			Inner.Commit();
 		}
 	}
 
