@@ -85,12 +85,18 @@ namespace GlobalService {
 				if (dtbl.Rows.Count==0)
 				{
 					HISRecord="";
+					dbCommd.Dispose();
+					dbConn.Close();
+					dbConn.Dispose();
 					return 0;
 				}
 				else
 				{
 					HISRecord=ImageToString(dtbl.Rows[0]["FORM"]);
 					if (HISRecord==""){
+						dbCommd.Dispose();
+						dbConn.Close();
+						dbConn.Dispose();
 						return 7;
 					}
 					else{
@@ -212,7 +218,7 @@ namespace GlobalService {
 			XmlDocument XmlDocDrugString = new XmlDocument();
 			XmlDocDrugString.XmlResolver = null;
 			XmlDocDrugString.LoadXml(domDrugString);
-			OleDbConnection dbConn;
+			OleDbConnection dbConn=null;
 			OleDbCommand dbCommd;
 			OleDbDataAdapter dbAdpt;
 			DataTable dtbl = new DataTable();
@@ -266,6 +272,10 @@ namespace GlobalService {
 					return 0;
 				}
 				catch{
+					if (dbConn!=null){
+						dbConn.Close();
+						dbConn.Dispose();
+					}
 					return 1;
 				}
 			}
@@ -313,7 +323,7 @@ namespace GlobalService {
 			//根据数据库的类型建立连接字符串
 			if (DatabaseVersion=="SQL_SERVER"){
 				sConn="PROVIDER=SQLOLEDB;Data Source=" + DatabaseServerName + "; Initial Catalog=" + strDb + ";User ID=" + DatabaseUserName + ";Password=" + DatabasePassword + ";";
-				sSQL = "UPDATE PRINT_FORMAT SET FORMAT ='" + EscapeSqlText(PrintFormatXML) + "'";//SQL语句
+				sSQL = "UPDATE PRINT_FORMAT SET FORMAT ='" + EscapeSqlText(PrintFormatXML) + "' WHERE NAME='全局'";//SQL语句
 
 				try{
 					dbConn = new OleDbConnection(sConn);
@@ -321,8 +331,10 @@ namespace GlobalService {
 						dbConn.Open();//连接服务器
 				}
 				catch{
-					dbConn.Close();
-					dbConn.Dispose();
+					if (dbConn!=null){
+						dbConn.Close();
+						dbConn.Dispose();
+					}
 					return 1;
 				}
 				try{
@@ -350,12 +362,16 @@ namespace GlobalService {
 						dbConnOracle.Open();//连接服务器
 				}
 				catch{
-					dbConnOracle.Close();
-					dbConnOracle.Dispose();
+					if (dbConnOracle!=null){
+						dbConnOracle.Close();
+						dbConnOracle.Dispose();
+					}
 					return 1;
 				}
 				dbCommand=new OracleCommand("",dbConnOracle);
 				try{
+					dbTrans=dbConnOracle.BeginTransaction();
+					dbCommand.Transaction=dbTrans;
 					dbCommand.CommandText="SELECT FORMAT FROM PRINT_FORMAT WHERE NAME='全局' FOR UPDATE";
 					dbDataReader=dbCommand.ExecuteReader();
 					dbDataReader.Read();
@@ -369,9 +385,8 @@ namespace GlobalService {
 						return 10;
 					}
 					dbLob=dbDataReader.GetOracleLob(0);
-					dbTrans=dbConnOracle.BeginTransaction();
 					if (!dbLob.IsNull)
-						dbLob.Erase();
+						dbLob.SetLength(0);
 					byteOutput=UnicodeConverter.GetBytes(PrintFormatXML);
 					dbLob.Write(byteOutput,0,byteOutput.Length);
 					dbTrans.Commit();
@@ -400,12 +415,14 @@ namespace GlobalService {
 						dbConnSyb.Open();//连接服务器
 				}
 				catch{
-					dbConnSyb.Close();
-					dbConnSyb.Dispose();
+					if (dbConnSyb!=null){
+						dbConnSyb.Close();
+						dbConnSyb.Dispose();
+					}
 					return 1;
 				}
 				try{
-					sSQL = "UPDATE PRINT_FORMAT SET FORMAT ='" + EscapeSqlText(PrintFormatXML) + "'";//SQL语句
+					sSQL = "UPDATE PRINT_FORMAT SET FORMAT ='" + EscapeSqlText(PrintFormatXML) + "' WHERE NAME='全局'";//SQL语句
 					sSQL=SetSybaseTextSize(sSQL);
 					dbCmdSyb=new OleDbCommand(sSQL,dbConnSyb);
 					dbCmdSyb.ExecuteNonQuery();
@@ -493,8 +510,10 @@ namespace GlobalService {
 			catch{
 				if (adoCmd!=null)
 					adoCmd.Dispose();
-				adoConn.Close();
-				adoConn.Dispose();
+				if (adoConn!=null){
+					adoConn.Close();
+					adoConn.Dispose();
+				}
 				return 1;
 			}
 			//以下数据库操作
@@ -577,11 +596,11 @@ namespace GlobalService {
 			string sConn="";
 			string sSQL="";
 			if (CurrentPassword==""){
-				sSQL="SELECT UMID, USERNAME, MEDIC_NAME, MEDIC_DEGREE FROM MEDIC_BASE WHERE " +
+				sSQL="SELECT UMID, USERNAME, PASSWORD, MEDIC_NAME, MEDIC_DEGREE FROM MEDIC_BASE WHERE " +
 					"(USERNAME='" + EscapeSqlText(CurrentUsername) + "' AND (PASSWORD='' OR PASSWORD IS NULL)) OR (UMID='" + EscapeSqlText(BasicID) + "')";
 			}
 			else{
-				sSQL="SELECT UMID, USERNAME, MEDIC_NAME, MEDIC_DEGREE FROM MEDIC_BASE WHERE " +
+				sSQL="SELECT UMID, USERNAME, PASSWORD, MEDIC_NAME, MEDIC_DEGREE FROM MEDIC_BASE WHERE " +
 					"(USERNAME='" + EscapeSqlText(CurrentUsername) + "' AND PASSWORD='" + EscapeSqlText(CurrentPassword) + "') OR (UMID='" + EscapeSqlText(BasicID) + "')";
 			}
 			//根据数据库的类型建立连接字符串
@@ -605,8 +624,10 @@ namespace GlobalService {
 			catch{
 				if (adoCmd!=null)
 					adoCmd.Dispose();
-				adoConn.Close();
-				adoConn.Dispose();
+				if (adoConn!=null){
+					adoConn.Close();
+					adoConn.Dispose();
+				}
 				return 1;
 			}
 			//以下数据库操作
@@ -633,7 +654,8 @@ namespace GlobalService {
 				return 10;
 			if (AllowHimself==true){
 				//等于1，签发旧病历时，在同一部计算机上联机操作者可以相同
-				if (DoctorTable.Rows.Count==1){
+				//这一行须是用户名和密码都符合的签名者，只由BasicID查到的行不算
+				if (DoctorTable.Rows.Count==1 && DoctorTable.Rows[0]["USERNAME"].ToString().Trim()==CurrentUsername && DoctorTable.Rows[0]["PASSWORD"].ToString()==CurrentPassword){
 					if (DoctorTable.Rows[0]["MEDIC_DEGREE"]!=null)
 						CurrentSignDegree=DoctorTable.Rows[0]["MEDIC_DEGREE"].ToString().Trim();
 					//返回名字和确切UM编码
