@@ -91,8 +91,11 @@ namespace GlobalService
             catch
             {
                 if (Cmd != null) Cmd.Dispose();
-                Conn.Close();
-                Conn.Dispose();
+                if (Conn != null)
+                {
+                    Conn.Close();
+                    Conn.Dispose();
+                }
                 return 1;
             }
 
@@ -162,8 +165,11 @@ namespace GlobalService
                 catch
                 {
                     if (Cmd != null) Cmd.Dispose();
-                    Conn.Close();
-                    Conn.Dispose();
+                    if (Conn != null)
+                    {
+                        Conn.Close();
+                        Conn.Dispose();
+                    }
                     return 1;
                 }
                 try
@@ -200,15 +206,19 @@ namespace GlobalService
                 }
                 catch
                 {
-                    Conn.Close();
-                    Conn.Dispose();
+                    if (Conn != null)
+                    {
+                        Conn.Close();
+                        Conn.Dispose();
+                    }
                     return 1;
                 }
                 OracleCommand comm = new OracleCommand("", Conn);
                 OracleDataReader dr = null;
                 try
                 {
-
+                    OracleTransaction txn = Conn.BeginTransaction();
+                    comm.Transaction = txn;
                     comm.CommandText = "SELECT MEDIC_SETTINGS, MEDIC_TOOLS, MEDIC_CURES, MEDIC_ASSISTANT FROM MEDIC_BASE WHERE UMID=:UMID FOR UPDATE";
                     comm.Parameters.Add("UMID", UMID ?? "");
                     dr = comm.ExecuteReader();
@@ -222,28 +232,27 @@ namespace GlobalService
                         return 10;
                     }
                     OracleLob Lob = dr.GetOracleLob(0);
-                    OracleTransaction txn = Conn.BeginTransaction();
                     if (!Lob.IsNull)
-                        Lob.Erase();
+                        Lob.SetLength(0);
                     byte[] bsettings = UnicodeConverter.GetBytes(MedicSettings);
                     Lob.Write(bsettings, 0, bsettings.Length);
 
                     Lob = dr.GetOracleLob(1);
                     if (!Lob.IsNull)
-                        Lob.Erase();
+                        Lob.SetLength(0);
                     byte[] btools = UnicodeConverter.GetBytes(MedicTools);
                     Lob.Write(btools, 0, btools.Length);
 
                     Lob = dr.GetOracleLob(2);
                     if (!Lob.IsNull)
-                        Lob.Erase();
+                        Lob.SetLength(0);
                     byte[] bcures = UnicodeConverter.GetBytes(MedicCures);
                     Lob.Write(bcures, 0, bcures.Length);
                   
 
                     Lob = dr.GetOracleLob(3);
                     if (!Lob.IsNull)
-                        Lob.Erase();
+                        Lob.SetLength(0);
                     byte[] bassistant = UnicodeConverter.GetBytes(MedicAssistant);
                     Lob.Write(bassistant, 0, bassistant.Length);
                     txn.Commit();
@@ -276,8 +285,11 @@ namespace GlobalService
                 catch
                 {
                     if (Cmd != null) Cmd.Dispose();
-                    Conn.Close();
-                    Conn.Dispose();
+                    if (Conn != null)
+                    {
+                        Conn.Close();
+                        Conn.Dispose();
+                    }
                     return 1;
                 }
                 try
@@ -396,7 +408,9 @@ namespace GlobalService
                 }
                 catch
                 {
-                    
+                    Cmd.Dispose();
+                    Conn.Close();
+                    Conn.Dispose();
                     return 2;
                 }
 
