@@ -220,15 +220,31 @@ namespace GlobalService
                     else if (Titles[0] == RecordType.Health.ToString())
                         sqlstr = "CREATE TABLE [HEALTH_" + strYear + "] ([UHID] [varchar] (50) NOT NULL, [DATE_VALIDATED] [datetime] NOT NULL, [FORM] [image] NULL, [TYPE] [varchar] (50) NULL, [TITLE_TEXT] [varchar] (50) NULL, [TITLE_SEX] [varchar] (10) NULL, [TITLE_AGE] [varchar] (10) NULL, [TITLE_BEDNO] [varchar] (100) NULL, [IDS] [varchar] (200) NULL, [DONE] [tinyint] NULL, [DIAGNOSES] [varchar] (200) NULL, [SCOPE] [varchar] (500) NULL, [SHARE] [varchar] (500) NULL, [DATE_REGISTER] [datetime] NULL, [DATE_ARRIVE] [datetime] NULL, [DATE_SAVE] [datetime] NULL)";
                 }
-                cmd = new OleDbCommand(sqlstr, conn);
-                cmd.ExecuteNonQuery();
+                try
+                {
+                    cmd = new OleDbCommand(sqlstr, conn);
+                    cmd.ExecuteNonQuery();
+                }
+                catch
+                {
+                    if (cmd != null) cmd.Dispose();
+                    conn.Close();
+                    conn.Dispose();
+                    return (int)ErrorCode.SaveError;
+                }
             }
 
             if (DatabaseVersion == "SQL_SERVER")
             {
                 //将Base64编码的String转成Image再存入DB
                 strImage = StringToImage(FormatString);
-                if (strImage == "") return (int)ErrorCode.ContentError;
+                if (strImage == "")
+                {
+                    if (cmd != null) cmd.Dispose();
+                    conn.Close();
+                    conn.Dispose();
+                    return (int)ErrorCode.ContentError;
+                }
                 if (dt.Rows.Count > 0)
                 {
                     if (Titles[0] == RecordType.Clinic.ToString())
@@ -268,7 +284,13 @@ namespace GlobalService
             {
                 //Image直接转成byte[]传入数据库
                 imageBytes = StringToImageByte(FormatString);
-                if (imageBytes.Length == 0) return (int)ErrorCode.ContentError;
+                if (imageBytes.Length == 0)
+                {
+                    if (cmd != null) cmd.Dispose();
+                    conn.Close();
+                    conn.Dispose();
+                    return (int)ErrorCode.ContentError;
+                }
                 if (dt.Rows.Count > 0)
                 {
                     if (Titles[0] == RecordType.Clinic.ToString())
@@ -320,29 +342,54 @@ namespace GlobalService
                 }
                 catch
                 {
-                    conn2.Close();
-                    conn2.Dispose();
+                    if (conn2 != null)
+                    {
+                        conn2.Close();
+                        conn2.Dispose();
+                    }
+                    if (cmd != null) cmd.Dispose();
+                    conn.Close();
+                    conn.Dispose();
                     return (int)ErrorCode.ConnectionError;
                 }
                 OracleCommand cmd2 = new OracleCommand("", conn2);
-                cmd2.CommandText = sqlstr;
-                OracleDataReader odr = cmd2.ExecuteReader();
-                //检查是否存在该记录
-                odr.Read();
-                if (!odr.HasRows)
+                OracleTransaction txn;
+                OracleDataReader odr = null;
+                try
+                {
+                    txn = conn2.BeginTransaction();
+                    cmd2.Transaction = txn;
+                    cmd2.CommandText = sqlstr;
+                    odr = cmd2.ExecuteReader();
+                    //检查是否存在该记录
+                    odr.Read();
+                    if (!odr.HasRows)
+                    {
+                        if (odr != null) odr.Close();
+                        if (cmd2 != null) cmd2.Dispose();
+                        conn2.Close();
+                        conn2.Dispose();
+                        if (cmd != null) cmd.Dispose();
+                        conn.Close();
+                        conn.Dispose();
+                        return (int)ErrorCode.GetError;
+                    }
+                    OracleLob oLob = odr.GetOracleLob(0);
+                    if (!oLob.IsNull) oLob.SetLength(0);
+                    oLob.Write(imageBytes, 0, imageBytes.Length);
+                    txn.Commit();
+                }
+                catch
                 {
                     if (odr != null) odr.Close();
                     if (cmd2 != null) cmd2.Dispose();
                     conn2.Close();
                     conn2.Dispose();
-                    return (int)ErrorCode.GetError;
+                    if (cmd != null) cmd.Dispose();
+                    conn.Close();
+                    conn.Dispose();
+                    return (int)ErrorCode.SaveError;
                 }
-                OracleLob oLob = odr.GetOracleLob(0);
-                OracleTransaction txn;
-                txn = conn2.BeginTransaction();
-                if (!oLob.IsNull) oLob.Erase();
-                oLob.Write(imageBytes, 0, imageBytes.Length);
-                txn.Commit();
                 if (odr != null) odr.Close();
                 if (cmd2 != null) cmd2.Dispose();
                 conn2.Close();
@@ -352,7 +399,13 @@ namespace GlobalService
             {
                 //将Base64转成Image再入库
                 strImage = StringToImage(FormatString);
-                if (strImage == "") return (int)ErrorCode.ContentError;
+                if (strImage == "")
+                {
+                    if (cmd != null) cmd.Dispose();
+                    conn.Close();
+                    conn.Dispose();
+                    return (int)ErrorCode.ContentError;
+                }
                 if (dt.Rows.Count > 0)
                 {
                     if (Titles[0] == RecordType.Clinic.ToString())
