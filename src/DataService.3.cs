@@ -80,10 +80,10 @@ namespace GlobalService
                 return 1;
             }
             // This lookup decides between UPDATE and INSERT. A row matches on either key pair
-            // (UHID and validation date, or IDS and registration date), together with an ORDINAL
-            // prefix and the arrival date.
+            // (UHID and validation date, or IDS and registration date), together with the
+            // ORDINAL and the arrival date.
             SqlString = "SELECT ORDINAL FROM " + preTblName + SaveYear + " WHERE ((UHID = ? AND DATE_VALIDATED = ?) OR (IDS = ? AND DATE_REGISTER = ?)) " +
-                "AND (ORDINAL LIKE ? AND DATE_ARRIVE = ?) ";
+                "AND (ORDINAL = ? AND DATE_ARRIVE = ?) ";
             try
             {
                 if (DatabaseVersion == "SYBASE")
@@ -107,9 +107,8 @@ namespace GlobalService
 
                 #region oracle do not have executestore so i only to do it this
                 param = new OleDbParameter("@ParaOrdinal", OleDbType.VarWChar);
-                // The trailing "%" makes ORDINAL a prefix match. For example, "3" also finds a
-                // stored "3-1" or "30".
-                param.Value = SaveOrdinal + "%";
+                // ORDINAL matches whole: "3" does not find a stored "3-1" or "30".
+                param.Value = SaveOrdinal;
                 DbCommand.Parameters.Add(param);
                 param = new OleDbParameter("@ParaArrive", OleDbType.DBTimeStamp);
                 param.Value = DateTime.Parse(SaveArrive);
@@ -156,8 +155,17 @@ namespace GlobalService
                     ",[PRINT_COUNT] [varchar] (10) NULL,[PRINTER] [varchar](50) NULL" +
                     ",[PRINT_TIME] [varchar] (50) NULL)";
 
-                DbCommand = new OleDbCommand(SqlString, DbConnection);
-                DbCommand.ExecuteNonQuery();
+                try
+                {
+                    DbCommand = new OleDbCommand(SqlString, DbConnection);
+                    DbCommand.ExecuteNonQuery();
+                }
+                catch (Exception ex)
+                {
+                    DbConnectionClose(DbConnection, DbCommand, null);
+                    WriteError("SavePaths-->" + ex.ToString());
+                    return 2;
+                }
             }
 
             if (DatabaseVersion == "SQL_SERVER" || DatabaseVersion == "SYBASE" || DatabaseVersion == "ORACLE")
@@ -173,7 +181,7 @@ namespace GlobalService
                            + " AUTHOR_ID = ?,AUTHOR = ?,DIAGNOSES = ?,BATCH_DATA = ?, "
                            + " DEPOT = ? "
                            + " WHERE ((UHID = ? AND DATE_VALIDATED = ?) OR (IDS = ? AND DATE_REGISTER = ?)) "
-                           + "AND (ORDINAL LIKE ? AND DATE_ARRIVE = ?)";
+                           + "AND (ORDINAL = ? AND DATE_ARRIVE = ?)";
                 else
                     SqlString = "INSERT INTO " + preTblName + SaveYear + " (UHID, DATE_VALIDATED, IDS, DATE_REGISTER, ORDINAL, DATE_ARRIVE, "
                     + "FORM, FORM_N, TYPE, TITLE_TEXT, TITLE_SEX, TITLE_AGE, TITLE_BEDNO, DONE,  DATE_SAVE, CATALOG, GUID, ADVICE_GROUPID, ADVICE_ID,"
@@ -201,8 +209,6 @@ namespace GlobalService
                     DbCommand.Parameters.Add(param);
 
                     param = new OleDbParameter("@ParaOrdinal", OleDbType.VarWChar);
-                    // On insert and in the SET list, ORDINAL is stored without the "%" that the
-                    // WHERE uses for matching.
                     param.Value = SaveOrdinal;
                     DbCommand.Parameters.Add(param);
 
@@ -302,8 +308,8 @@ namespace GlobalService
                     param.Value = Titles[14];
                     DbCommand.Parameters.Add(param);
 
-                    // These repeat the lookup keys for the UPDATE's WHERE clause, including the
-                    // "%" ORDINAL prefix, so an update can change every row the lookup matched.
+                    // These repeat the lookup keys for the UPDATE's WHERE clause, so the update
+                    // changes the rows the lookup matched.
                     if (tempTable.Rows.Count > 0)
                     {
                         param = new OleDbParameter("@ParaUHID2", OleDbType.VarWChar);
@@ -323,7 +329,7 @@ namespace GlobalService
                         DbCommand.Parameters.Add(param);
 
                         param = new OleDbParameter("@ParaOrdinal2", OleDbType.VarWChar);
-                        param.Value = SaveOrdinal + "%";
+                        param.Value = SaveOrdinal;
                         DbCommand.Parameters.Add(param);
 
                         param = new OleDbParameter("@ParaArrive2", OleDbType.DBTimeStamp);
@@ -494,7 +500,16 @@ namespace GlobalService
             DbCommand.Parameters.Add(param);
 
             param = new OleDbParameter("@ParaValidated", OleDbType.DBTimeStamp);
-            param.Value = DateTime.Parse(dateReg);
+            try
+            {
+                param.Value = DateTime.Parse(dateReg);
+            }
+            catch (Exception ex)
+            {
+                DbConnectionClose(DbConnection, DbCommand, null);
+                WriteError("PathsInit-->" + ex.ToString());
+                return 3;
+            }
             DbCommand.Parameters.Add(param);
 
             OleDbDataAdapter myAdapter = new OleDbDataAdapter(DbCommand);
@@ -522,17 +537,20 @@ namespace GlobalService
                     string strForm = string.Empty;
                     string strDepot = string.Empty;
 
+                    uhid = dataTable.Rows[k]["UHID"].ToString();
+                    dateValidated = dataTable.Rows[k]["DATE_VALIDATED"].ToString();
                     pathName = dataTable.Rows[k]["ORDINAL"].ToString();
 
                     createDate = dataTable.Rows[k]["DATE_ARRIVE"].ToString();
 
                     strForm = dataTable.Rows[k]["FORM"].ToString();
                     strDepot = dataTable.Rows[k]["DEPOT"].ToString();
+                    string strVariation = dataTable.Rows[k]["VARIATION_TMP"].ToString();
 
 
-                    // pathsRuler and depot are assigned only when the stored text is non-blank.
-                    // They are null if the document root is not ClinicalPaths or Depot,
-                    // respectively.
+                    // pathsRuler, depot and resean are assigned only when the stored text is
+                    // non-blank. pathsRuler and depot are null if the document root is not
+                    // ClinicalPaths or Depot, respectively.
                     if (!strForm.Trim().Equals(string.Empty))
                     {
                         xmlDoc.LoadXml(strForm);
@@ -546,6 +564,12 @@ namespace GlobalService
                         xmlDocV.LoadXml(strDepot);
                         depot = xmlDocV.SelectSingleNode("./Depot");
 
+                    }
+
+                    if (!strVariation.Trim().Equals(string.Empty))
+                    {
+                        xmlDocD.LoadXml(strVariation);
+                        resean = xmlDocD.DocumentElement;
                     }
 
                     return 1;
@@ -637,9 +661,18 @@ namespace GlobalService
                           + ",EXECUTOR varchar(50),EXECUTETIME datetime,RESEANTYPE varchar(200),RESEAN varchar(500) " +
                           " )";
 
-                DbCommand = new OleDbCommand(SqlString, DbConnection);
+                try
+                {
+                    DbCommand = new OleDbCommand(SqlString, DbConnection);
 
-                DbCommand.ExecuteNonQuery();
+                    DbCommand.ExecuteNonQuery();
+                }
+                catch (Exception ex)
+                {
+                    DbConnectionClose(DbConnection, DbCommand, null);
+                    WriteError("PathsSaveAdvice-->" + ex.ToString());
+                    return 2;
+                }
             }
 
             // The connection is closed directly here instead of through DbConnectionClose, so the
