@@ -60,9 +60,8 @@ namespace GlobalService
 					DbUID+";Password="+DbPWD+";";
 			}
 			// OLE DB parameters are positional, so they must be added in the order of the '?'
-			// marks. The second '?' only places the date in the query; rows are not filtered by
-			// date.
-			SQLCMD="SELECT ORDINAL FROM EXTENSIVE_"+strYear+" WHERE (UHID=?) AND (? is not null)";
+			// marks: the UHID, then the validation date.
+			SQLCMD="SELECT ORDINAL FROM EXTENSIVE_"+strYear+" WHERE (UHID=?) AND (DATE_VALIDATED=?)";
 
 			OleDbConnection OleConnect=new OleDbConnection(DataBaseConnect);
 			try
@@ -103,7 +102,7 @@ namespace GlobalService
 
 			// Only INTENSIVE ordinals starting with '$' are listed, which matches the '$' genres
 			// that SaveExtensive routes to INTENSIVE.
-			SQLCMD="SELECT ORDINAL FROM INTENSIVE_"+strYear+" WHERE (UHID=?) AND (? is not null) AND (ORDINAL LIKE '$%')";
+			SQLCMD="SELECT ORDINAL FROM INTENSIVE_"+strYear+" WHERE (UHID=?) AND (DATE_VALIDATED=?) AND (ORDINAL LIKE '$%')";
 			if(DatabaseVersion=="SYBASE") SQLCMD=SetSybaseTextSize(SQLCMD);
 			cm=new OleDbCommand(SQLCMD,OleConnect);
 			dt=new DataTable();
@@ -171,7 +170,7 @@ namespace GlobalService
 					DbUID+";Password="+DbPWD+";";
 			}
 			// The '?' marks bind in this order: UHID, date, then filter.
-			SQLCMD="SELECT ORDINAL FROM EXTENSIVE_"+strYear+" WHERE (UHID=?) AND (? is not null) AND (ORDINAL LIKE ?)";
+			SQLCMD="SELECT ORDINAL FROM EXTENSIVE_"+strYear+" WHERE (UHID=?) AND (DATE_VALIDATED=?) AND (ORDINAL LIKE ?)";
 
 			OleDbConnection OleConnect=new OleDbConnection(DataBaseConnect);
 			try
@@ -196,7 +195,7 @@ namespace GlobalService
 			cm.Parameters.Add(para); 
 			para=new OleDbParameter("@ParaFilter",System.Data.OleDb.OleDbType.VarWChar);
 			// This is a prefix match: a filter of "A" becomes "A%" and matches "A1" and "AB". An
-			// empty filter matches every ordinal for the UHID.
+			// empty filter matches every ordinal for the UHID and date.
 			para.Value=ViewFilter+"%";
 			cm.Parameters.Add(para); 
 
@@ -441,17 +440,32 @@ namespace GlobalService
 							"[BATCH_DATA] [varchar] (1000) NULL"+
 							")";
 					}
-					// This statement sits outside any try. If CREATE fails, the exception leaves
-					// the method and the connection is left open.
-					cm=new OleDbCommand(SQLCMD,OleConnect);
-					cm.ExecuteNonQuery();
+					// If CREATE fails too, the form can't be written.
+					try
+					{
+						cm=new OleDbCommand(SQLCMD,OleConnect);
+						cm.ExecuteNonQuery();
+					}
+					catch
+					{
+						if (cm != null) cm.Dispose();
+						OleConnect.Close();
+						OleConnect.Dispose();
+						return 2;
+					}
 				}
 				// When DatabaseVersion is none of the three values, nothing is written and the
 				// method still returns 0.
 				if(DatabaseVersion=="SQL_SERVER" || DatabaseVersion=="SYBASE" || DatabaseVersion=="ORACLE")
 				{
 					// An empty form is refused with 7 before any write.
-					if(FormatString=="") return 7;
+					if(FormatString=="")
+					{
+						if (cm != null) cm.Dispose();
+						OleConnect.Close();
+						OleConnect.Dispose();
+						return 7;
+					}
 					// The update matches by prefix (genre%) and rewrites ORDINAL to
 					// SaveGenre+SaveIndexes, so every row with that prefix for this UHID and date
 					// gets the same values.
@@ -569,7 +583,13 @@ namespace GlobalService
 			else
 				if(DatabaseVersion=="SQL_SERVER" || DatabaseVersion=="SYBASE" || DatabaseVersion=="ORACLE")
 			{
-				if(FormatString=="") return 7;
+				if(FormatString=="")
+				{
+					if (cm != null) cm.Dispose();
+					OleConnect.Close();
+					OleConnect.Dispose();
+					return 7;
+				}
 				// This is the same update or insert as the EXTENSIVE path, but against INTENSIVE.
 				// It is reached only when dtCheck has rows, so in practice it always updates.
 				if(dtCheck.Rows.Count>0)
