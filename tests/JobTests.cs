@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Data;
 using System.IO;
@@ -115,8 +116,10 @@ namespace GlobalService.Tests
 		[Fact]
 		public void UpdatePrintFormat_writes_the_format()
 		{
+			Execute("INSERT INTO PRINT_FORMAT (NAME, FORMAT) VALUES ('处方', '<PRINT/>')");
 			Assert.Equal(0, Licensed().UpdatePrintFormat("<PRINT Name='全局'/>"));
 			Assert.Equal("<PRINT Name='全局'/>", Scalar("SELECT FORMAT FROM PRINT_FORMAT WHERE NAME = '全局'"));
+			Assert.Equal("<PRINT/>", Scalar("SELECT FORMAT FROM PRINT_FORMAT WHERE NAME = '处方'"));
 		}
 
 		[Fact]
@@ -135,6 +138,9 @@ namespace GlobalService.Tests
 			Assert.Equal(0, Licensed().SignatureTest("chief", Coded("chief"), ref realName, ref umid, "U1", false));
 			Assert.Equal("李主任", realName);
 			Assert.Equal("U2", umid);
+			// Signing an old record takes the signer's own password, whoever BasicID names.
+			Assert.Equal(10, Licensed().SignatureTest("doctor", Coded("wrong"), ref realName, ref umid, "U2", true));
+			Assert.Equal(10, Licensed().SignatureTest("doctor", Coded("wrong"), ref realName, ref umid, "U1", true));
 		}
 
 		[Fact]
@@ -149,9 +155,9 @@ namespace GlobalService.Tests
 		public void ReplaceShareUser_takes_one_user_out_of_the_sharers()
 		{
 			SaveHospital(Licensed());
-			Execute("UPDATE HOSPITAL_2026 SET SHARE = 'amy,bob,cat'");
+			Execute("UPDATE HOSPITAL_2026 SET SHARE = 'amy,bob,cat,bobby'");
 			Assert.Equal(0, Licensed().ReplaceShareUser("HOSPITAL_2026", "P001", Validated, "bob"));
-			Assert.Equal("amy,cat", Scalar("SELECT SHARE FROM HOSPITAL_2026 WHERE UHID = 'P001'"));
+			Assert.Equal("amy,cat,bobby", Scalar("SELECT SHARE FROM HOSPITAL_2026 WHERE UHID = 'P001'"));
 		}
 
 		[Fact]
@@ -172,6 +178,11 @@ namespace GlobalService.Tests
 		public void CancelRecord_moves_the_record_into_the_cancelled_table()
 		{
 			SaveHospital(Licensed());
+			// A record that can't leave its table is not copied either.
+			Execute("CREATE TRIGGER KEEP BEFORE DELETE ON HOSPITAL_2026 BEGIN SELECT RAISE(ABORT, 'kept'); END");
+			Assert.Equal(2, Licensed().CancelRecord("P001", Validated, "HOSPITAL"));
+			Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM HOSPITAL_CANCELED"));
+			Execute("DROP TRIGGER KEEP");
 			Assert.Equal(0, Licensed().CancelRecord("P001", Validated, "HOSPITAL"));
 			Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM HOSPITAL_CANCELED WHERE UHID = 'P001'"));
 			Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM HOSPITAL_2026"));
@@ -198,6 +209,19 @@ namespace GlobalService.Tests
 		}
 
 		[Fact]
+		public void CancelRecordList_and_CancelRecordRestore_take_nurse_records()
+		{
+			SaveHospital(Licensed());
+			Execute("CREATE TABLE Nurse_2026 AS SELECT * FROM HOSPITAL_2026");
+			Assert.Equal(0, Licensed().CancelRecord("P001", Validated, "NURSE"));
+			DataSet cancelled = null;
+			Assert.Equal(0, Licensed().CancelRecordList("NURSE", ref cancelled));
+			Assert.Equal("P001", cancelled.Tables[0].Rows[0]["UHID"]);
+			Assert.Equal(0, Licensed().CancelRecordRestore("P001", Validated, "NURSE"));
+			Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM Nurse_2026 WHERE UHID = 'P001'"));
+		}
+
+		[Fact]
 		public void SaveExtensive_creates_the_yearly_table_and_stores_the_form()
 		{
 			Assert.Equal(0, SaveExtensive(Licensed(), "<FORM>评估</FORM>", Validated));
@@ -210,6 +234,7 @@ namespace GlobalService.Tests
 			SaveExtensive(Licensed(), "<FORM>评估</FORM>", Validated);
 			Assert.Equal(10, Licensed().GetExtensiveExist("P001", Validated, "A"));
 			Assert.Equal(0, Licensed().GetExtensiveExist("P001", Validated, "B"));
+			Assert.Equal(0, Licensed().GetExtensiveExist("P001", "2026-03-02 09:00:00", "A"));
 		}
 
 		[Fact]
@@ -220,6 +245,8 @@ namespace GlobalService.Tests
 			Assert.Equal(0, Licensed().GetExtensiveView("P001", Validated, ref view));
 			Assert.Equal("A01", view.Tables[0].Rows[0]["ORDINAL"]);
 			Assert.Equal(2, view.Tables.Count);
+			Assert.Equal(0, Licensed().GetExtensiveView("P001", "2026-03-02 09:00:00", ref view));
+			Assert.Equal(0, view.Tables[0].Rows.Count);
 		}
 
 		[Fact]
@@ -227,16 +254,24 @@ namespace GlobalService.Tests
 		{
 			Assert.Equal(0, SavePath(Licensed()));
 			Assert.Equal("路径A", Scalar("SELECT ORDINAL FROM CLINICAL_ONLINE WHERE UHID = 'P001' AND IDS = ',42,'"));
+			// A path whose name begins another's is saved beside it.
+			Assert.Equal(0, SavePath(Licensed(), "路径"));
+			Assert.Equal("路径,路径A", Scalar("SELECT group_concat(ORDINAL) FROM (SELECT ORDINAL FROM CLINICAL_ONLINE ORDER BY ORDINAL)"));
+			Assert.Equal(2, SavePath(Licensed(), "路径A", "not a date"));
 		}
 
 		[Fact]
 		public void PathsInit_opens_the_saved_path()
 		{
 			SavePath(Licensed());
-			string pathName;
-			XmlNode ruler, depot;
-			Assert.Equal(1, OpenPath(Licensed(), "42", out pathName, out ruler, out depot));
+			Execute("UPDATE CLINICAL_ONLINE SET VARIATION_TMP = '<Variation Type=\"变异\"/>'");
+			string uhid = "", validated = "", pathName = null, createDate = null;
+			XmlNode ruler = null, depot = null, resean = null;
+			Assert.Equal(1, Licensed().PathsInit("42", "2026-03-01", ref uhid, ref validated, ref pathName, ref createDate, ref ruler, ref depot, ref resean));
 			Assert.Equal("路径A", pathName);
+			Assert.Equal("P001", uhid);
+			Assert.Equal(DateTime.Parse(Validated), DateTime.Parse(validated));
+			Assert.Equal("变异", resean.Attributes["Type"].Value);
 			Assert.Equal("入院", ruler.SelectSingleNode("Step/@Name").Value);
 			Assert.Equal("D1", depot.SelectSingleNode("Drug/@Code").Value);
 		}

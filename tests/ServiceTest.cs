@@ -118,16 +118,16 @@ namespace GlobalService.Tests
 		/// <summary>
 		/// PathsInit, as a client opens a path first: it sets the connection string of the path
 		/// methods (and answers 4 while CLINICAL_ONLINE doesn't exist yet). Then SavePaths saves
-		/// path 路径A of patient P001, ids ,42,, online.
+		/// path 路径A (or the one named) of patient P001, ids ,42,, online.
 		/// </summary>
-		protected static int SavePath(DataService service)
+		protected static int SavePath(DataService service, string ordinal = "路径A", string register = "2026-03-01 08:00:00")
 		{
 			string pathName;
 			XmlNode ruler, depot;
 			OpenPath(service, "42", out pathName, out ruler, out depot);
 			string[] titles = { "路径", "入径记录", "男", "45", "12床", "0", "临床路径", "G-1", "AG1", "A1", "U1", "张医生", "感冒", "", "<Depot><Drug Code=\"D1\"/></Depot>" };
 			return service.SavePaths("CLINICAL_", titles, "<ClinicalPaths><Step Name=\"入院\"/></ClinicalPaths>", "", "P001", Validated,
-				",42,", "2026-03-01 08:00:00", "路径A", "2026-03-01 08:30:00", true);
+				",42,", register, ordinal, "2026-03-01 08:30:00", true);
 		}
 
 		/// <summary>PathsInit for the ids, from 2026-03-01 on.</summary>
