@@ -448,9 +448,7 @@ namespace GlobalService
 					}
 					catch
 					{
-						if (cm != null) cm.Dispose();
-						OleConnect.Close();
-						OleConnect.Dispose();
+						DbConnectionClose(OleConnect, cm, null);
 						return 2;
 					}
 				}
@@ -461,9 +459,7 @@ namespace GlobalService
 					// An empty form is refused with 7 before any write.
 					if(FormatString=="")
 					{
-						if (cm != null) cm.Dispose();
-						OleConnect.Close();
-						OleConnect.Dispose();
+						DbConnectionClose(OleConnect, cm, null);
 						return 7;
 					}
 					// The update matches by prefix (genre%) and rewrites ORDINAL to
@@ -585,9 +581,7 @@ namespace GlobalService
 			{
 				if(FormatString=="")
 				{
-					if (cm != null) cm.Dispose();
-					OleConnect.Close();
-					OleConnect.Dispose();
+					DbConnectionClose(OleConnect, cm, null);
 					return 7;
 				}
 				// This is the same update or insert as the EXTENSIVE path, but against INTENSIVE.

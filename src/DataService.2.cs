@@ -329,9 +329,7 @@ namespace GlobalService
                 }
                 catch
                 {
-                    if (MyDbCom != null) MyDbCom.Dispose();
-                    MyDbCon.Close();
-                    MyDbCon.Dispose();
+                    DbConnectionClose(MyDbCon, MyDbCom, null);
                     return 2;
                 }
             }
@@ -467,9 +465,7 @@ namespace GlobalService
                 }
                 catch
                 {
-                    if (MyDbCom != null) MyDbCom.Dispose();
-                    MyDbCon.Close();
-                    MyDbCon.Dispose();
+                    DbConnectionClose(MyDbCon, MyDbCom, null);
                     return 2;
                 }
             }

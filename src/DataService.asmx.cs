@@ -85,18 +85,14 @@ namespace GlobalService {
 				if (dtbl.Rows.Count==0)
 				{
 					HISRecord="";
-					dbCommd.Dispose();
-					dbConn.Close();
-					dbConn.Dispose();
+					DbConnectionClose(dbConn, dbCommd, null);
 					return 0;
 				}
 				else
 				{
 					HISRecord=ImageToString(dtbl.Rows[0]["FORM"]);
 					if (HISRecord==""){
-						dbCommd.Dispose();
-						dbConn.Close();
-						dbConn.Dispose();
+						DbConnectionClose(dbConn, dbCommd, null);
 						return 7;
 					}
 					else{
@@ -272,10 +268,7 @@ namespace GlobalService {
 					return 0;
 				}
 				catch{
-					if (dbConn!=null){
-						dbConn.Close();
-						dbConn.Dispose();
-					}
+					DbConnectionClose(dbConn, null, null);
 					return 1;
 				}
 			}

@@ -227,9 +227,7 @@ namespace GlobalService
                 }
                 catch
                 {
-                    if (cmd != null) cmd.Dispose();
-                    conn.Close();
-                    conn.Dispose();
+                    DbConnectionClose(conn, cmd, null);
                     return (int)ErrorCode.SaveError;
                 }
             }
@@ -240,9 +238,7 @@ namespace GlobalService
                 strImage = StringToImage(FormatString);
                 if (strImage == "")
                 {
-                    if (cmd != null) cmd.Dispose();
-                    conn.Close();
-                    conn.Dispose();
+                    DbConnectionClose(conn, cmd, null);
                     return (int)ErrorCode.ContentError;
                 }
                 if (dt.Rows.Count > 0)
@@ -286,9 +282,7 @@ namespace GlobalService
                 imageBytes = StringToImageByte(FormatString);
                 if (imageBytes.Length == 0)
                 {
-                    if (cmd != null) cmd.Dispose();
-                    conn.Close();
-                    conn.Dispose();
+                    DbConnectionClose(conn, cmd, null);
                     return (int)ErrorCode.ContentError;
                 }
                 if (dt.Rows.Count > 0)
@@ -347,9 +341,7 @@ namespace GlobalService
                         conn2.Close();
                         conn2.Dispose();
                     }
-                    if (cmd != null) cmd.Dispose();
-                    conn.Close();
-                    conn.Dispose();
+                    DbConnectionClose(conn, cmd, null);
                     return (int)ErrorCode.ConnectionError;
                 }
                 OracleCommand cmd2 = new OracleCommand("", conn2);
@@ -369,9 +361,7 @@ namespace GlobalService
                         if (cmd2 != null) cmd2.Dispose();
                         conn2.Close();
                         conn2.Dispose();
-                        if (cmd != null) cmd.Dispose();
-                        conn.Close();
-                        conn.Dispose();
+                        DbConnectionClose(conn, cmd, null);
                         return (int)ErrorCode.GetError;
                     }
                     OracleLob oLob = odr.GetOracleLob(0);
@@ -385,9 +375,7 @@ namespace GlobalService
                     if (cmd2 != null) cmd2.Dispose();
                     conn2.Close();
                     conn2.Dispose();
-                    if (cmd != null) cmd.Dispose();
-                    conn.Close();
-                    conn.Dispose();
+                    DbConnectionClose(conn, cmd, null);
                     return (int)ErrorCode.SaveError;
                 }
                 if (odr != null) odr.Close();
@@ -401,9 +389,7 @@ namespace GlobalService
                 strImage = StringToImage(FormatString);
                 if (strImage == "")
                 {
-                    if (cmd != null) cmd.Dispose();
-                    conn.Close();
-                    conn.Dispose();
+                    DbConnectionClose(conn, cmd, null);
                     return (int)ErrorCode.ContentError;
                 }
                 if (dt.Rows.Count > 0)

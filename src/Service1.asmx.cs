@@ -408,9 +408,7 @@ namespace GlobalService
                 }
                 catch
                 {
-                    Cmd.Dispose();
-                    Conn.Close();
-                    Conn.Dispose();
+                    DbConnectionClose(Conn, Cmd, null);
                     return 2;
                 }
 
