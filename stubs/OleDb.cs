@@ -8,6 +8,8 @@
 //   Catalog, Data Source is the file. Only an existing file opens, so a wrong server fails to open.
 // - User ID and Password are not checked: SQLite has no logins.
 // - "?" marks bind by position, in Add order; parameter names are not passed on.
+// - BeginTransaction starts a SQLite transaction; closing the connection rolls back what is not
+//   committed.
 // - Rewritten outside quoted strings, because the service sends them and SQLite lacks them:
 //   SELECT TOP n becomes LIMIT n at the end of that query or subquery, and 0x... binary literals
 //   become X'...'. Nothing else.
