@@ -413,25 +413,25 @@ namespace GlobalService
             if (strConn.Equals(string.Empty))
             {
                 string serverName = "";
-                string dbName = "";
+                string userName = "";
                 string passWord = "";
-                int i = InnerLogin(ref serverName, ref dbName, ref passWord);
+                int i = InnerLogin(ref serverName, ref userName, ref passWord);
                 if (i != 0)
                     return i;
 
                 if (DatabaseVersion == "SQL_SERVER")
-                    strConn = "PROVIDER=SQLOLEDB;Data Source=" + serverName + "; Initial Catalog=" + strDb + ";User ID=" + dbName + ";Password=" + passWord + ";";
+                    strConn = "PROVIDER=SQLOLEDB;Data Source=" + serverName + "; Initial Catalog=" + strDb + ";User ID=" + userName + ";Password=" + passWord + ";";
                 else if (DatabaseVersion == "ORACLE")
-                    strConn = "Provider=OraOLEDB.Oracle.1;User ID=" + dbName + ";Data Source=" + serverName + ";Password=" + passWord + ";";
+                    strConn = "Provider=OraOLEDB.Oracle.1;User ID=" + userName + ";Data Source=" + serverName + ";Password=" + passWord + ";";
                 else if (DatabaseVersion == "SYBASE")
-                    strConn = "PROVIDER=ASEOLEDB;Data Source=" + serverName + "; Initial Catalog=" + strDb + ";User ID=" + dbName + ";Password=" + passWord + ";";
+                    strConn = "PROVIDER=ASEOLEDB;Data Source=" + serverName + "; Initial Catalog=" + strDb + ";User ID=" + userName + ";Password=" + passWord + ";";
             }
 
-            string SaveYear = "CLINICAL_";
+            string preTblName = "CLINICAL_";
 
-            // printCount is always true, so the query always reads CLINICAL_ONLINE. The dateReg
+            // isOnline is always true, so the query always reads CLINICAL_ONLINE. The dateReg
             // year branch is never taken.
-            bool printCount = true;
+            bool isOnline = true;
 
             string strFormat = string.Empty;
             string strFormatVar = string.Empty;
@@ -439,8 +439,8 @@ namespace GlobalService
             string strCountShow = string.Empty;
 
             XmlDocument xmlDoc = new XmlDocument();
-            XmlDocument xmlDocV = new XmlDocument();
             XmlDocument xmlDocD = new XmlDocument();
+            XmlDocument xmlDocV = new XmlDocument();
 
             OleDbConnection DbConnection = null;
             OleDbCommand DbCommand = null;
@@ -450,7 +450,7 @@ namespace GlobalService
 
             try
             {
-                if (printCount)
+                if (isOnline)
                     PathYear = "ONLINE";
                 else
                     PathYear = DateTime.Parse(dateReg).Year.ToString();
@@ -472,7 +472,7 @@ namespace GlobalService
             + "	AUDITING, DATE_ARRIVE, IDS, DATE_REGISTER, DATE_OPEN, BATCH_DATA, "
             + " TYPE, TITLE_TEXT, TITLE_SEX, TITLE_AGE, TITLE_BEDNO, DONE, "
             + " DATE_SAVE, CATALOG, GUID, ADVICE_GROUPID, ADVICE_ID "
-            + " FROM " + SaveYear + PathYear +
+            + " FROM " + preTblName + PathYear +
             " WHERE ((IDS LIKE ? AND DATE_VALIDATED >= ?))";
 
             DbConnection = new OleDbConnection(strConn);
@@ -561,15 +561,15 @@ namespace GlobalService
 
                     if (!strDepot.Trim().Equals(string.Empty))
                     {
-                        xmlDocV.LoadXml(strDepot);
-                        depot = xmlDocV.SelectSingleNode("./Depot");
+                        xmlDocD.LoadXml(strDepot);
+                        depot = xmlDocD.SelectSingleNode("./Depot");
 
                     }
 
                     if (!strVariation.Trim().Equals(string.Empty))
                     {
-                        xmlDocD.LoadXml(strVariation);
-                        resean = xmlDocD.DocumentElement;
+                        xmlDocV.LoadXml(strVariation);
+                        resean = xmlDocV.DocumentElement;
                     }
 
                     return 1;
@@ -597,7 +597,7 @@ namespace GlobalService
             if (secureCtx.userId == null || strConn.Equals(string.Empty))
                 return 15;
 
-            string SaveYear = "CLINICAL_";
+            string preTblName = "CLINICAL_";
             string strFormat = string.Empty;
             string strFormatVar = string.Empty;
             string strNoFormat = string.Empty;
@@ -615,7 +615,7 @@ namespace GlobalService
             string newtable = "ADVICE";
             // The lookup on CLINICAL_ADVICE is used as an existence test for the table. UHID is
             // matched with LIKE, so wildcards in uhid are honoured.
-            SqlString = "SELECT UHID, DATE_VALIDATED  FROM " + SaveYear + newtable +
+            SqlString = "SELECT UHID, DATE_VALIDATED  FROM " + preTblName + newtable +
                " WHERE (UHID LIKE ? AND DATE_VALIDATED >= ?)";
 
             DbConnection = new OleDbConnection(strConn);

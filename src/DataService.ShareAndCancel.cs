@@ -33,7 +33,7 @@ namespace GlobalService
             string strSql = "";
             string strSharer = "";
             DataSet ds = new DataSet();
-            int CAInt = 0;
+            int sqlReturn = 0;
             string strUHID = (DDUHID ?? "").Replace("'", "''");
             string strValidated = (DDValidated ?? "").Replace("'", "''");
             if (DatabaseVersion == "SQL_SERVER")
@@ -48,8 +48,8 @@ namespace GlobalService
             {
                 strSql = "SELECT SHARE FROM " + DBNameString + @" WHERE UHID='" + strUHID + @"' AND DATE_VALIDATED='" + strValidated + @"'";
             }
-            CAInt = CommonSql(strSql, ref ds);
-            if (ds.Tables.Count == 0 || ds.Tables[0].Rows.Count <= 0) return CAInt;
+            sqlReturn = CommonSql(strSql, ref ds);
+            if (ds.Tables.Count == 0 || ds.Tables[0].Rows.Count <= 0) return sqlReturn;
             strSharer = ds.Tables[0].Rows[0][0].ToString();
             strSharer = ("," + strSharer + ",").Replace("," + UserName + ",", ",");
             strSharer = strSharer.Replace(",,", ",");
@@ -68,8 +68,8 @@ namespace GlobalService
             {
                 strSql = "UPDATE " + DBNameString + @" SET SHARE='" + strSharer + @"' WHERE UHID='" + strUHID + @"' AND DATE_VALIDATED='" + strValidated + @"'";
             }
-            CAInt = CommonSql(strSql, ref ds);
-            return CAInt;
+            sqlReturn = CommonSql(strSql, ref ds);
+            return sqlReturn;
 
         }
 
@@ -97,7 +97,7 @@ namespace GlobalService
             string strConn = string.Empty;
             string strSql = string.Empty;
             string strSqlType = string.Empty;
-            string stsrServerType = string.Empty;
+            string strServerType = string.Empty;
             string strParameter = string.Empty;
 
             OleDbConnection DbCon = null;
@@ -113,7 +113,7 @@ namespace GlobalService
             {
                 nodeCurrentDriver = nodeDriver;
                 strConn = nodeCurrentDriver.SelectSingleNode(".//Segment[@Name='连接串']").InnerText;
-                stsrServerType = nodeCurrentDriver.SelectSingleNode(".//Segment[@Name='服务器类型']").InnerText;
+                strServerType = nodeCurrentDriver.SelectSingleNode(".//Segment[@Name='服务器类型']").InnerText;
                 strSql = nodeCurrentDriver.SelectSingleNode(".//Segment[@Name='" + itemName.Trim() + "']//Item[@Name='SQL']").InnerText;
                 strSqlType = ((XmlAttribute)(nodeCurrentDriver.SelectSingleNode(".//Segment[@Name='" + itemName.Trim() + "']").Attributes["Type"])).Value;
                 strParameter = nodeCurrentDriver.SelectSingleNode(".//Segment[@Name='" + itemName.Trim() + "']/Item[@Name='参数']").InnerText;
@@ -133,7 +133,7 @@ namespace GlobalService
                 try
                 {
                     #region
-                    switch (stsrServerType.ToLower())
+                    switch (strServerType.ToLower())
                     {
                         case "excel":
                             {
@@ -244,7 +244,7 @@ namespace GlobalService
             string strYear = "";
             string strSqlCmd = "";
             string strTableName = "";
-            string strCanceleTableName = "";
+            string strCanceledTableName = "";
             OleDbParameter olePara = null;
             OleDbTransaction MyDbTrans = null;
             try
@@ -272,36 +272,36 @@ namespace GlobalService
             if (RecordClassific == RecordType.CLINIC.ToString())
             {
                 strTableName = "CLINIC_" + strYear;
-                strCanceleTableName = "CLINIC_CANCELED";
+                strCanceledTableName = "CLINIC_CANCELED";
             }
             else if (RecordClassific == RecordType.EMERGENCY.ToString())
             {
                 strTableName = "EMERGENCY_" + strYear;
-                strCanceleTableName = "EMERGENCY_CANCELED";
+                strCanceledTableName = "EMERGENCY_CANCELED";
             }
             else if (RecordClassific == RecordType.HOSPITAL.ToString())
             {
                 strTableName = "HOSPITAL_" + strYear;
-                strCanceleTableName = "HOSPITAL_CANCELED";
+                strCanceledTableName = "HOSPITAL_CANCELED";
             }
             else if (RecordClassific == RecordType.HEALTH.ToString())
             {
                 strTableName = "HEALTH_" + strYear;
-                strCanceleTableName = "HEALTH_CANCELED";
+                strCanceledTableName = "HEALTH_CANCELED";
             }
             else if (RecordClassific == RecordType.MISCELLANEOUS.ToString())
             {
                 strTableName = "MISCELLANEOUS_" + strYear;
-                strCanceleTableName = "MISCELLANEOUS_CANCELED";
+                strCanceledTableName = "MISCELLANEOUS_CANCELED";
             }
             else if (RecordClassific == RecordType.NURSE.ToString())
             {
                 strTableName = "Nurse_" + strYear;
-                strCanceleTableName = "Nurse_CANCELED";
+                strCanceledTableName = "Nurse_CANCELED";
             }
 
             //举例:DELETE FROM HOSPITAL_CANCELED WHERE (UHID = ?) AND (DATE_VALIDATED = ?)
-            strSqlCmd = String.Format("DELETE FROM {0} WHERE (UHID = ?) AND (DATE_VALIDATED = ?)", strCanceleTableName);
+            strSqlCmd = String.Format("DELETE FROM {0} WHERE (UHID = ?) AND (DATE_VALIDATED = ?)", strCanceledTableName);
             try
             {
                 //删除被取消的单据
@@ -319,9 +319,9 @@ namespace GlobalService
             }
             catch
             {
-                if(DatabaseVersion=="SQL_SERVER")strSqlCmd = @"CREATE TABLE [" + strCanceleTableName + @"] ([UHID] [varchar] (50) NOT NULL, [DATE_VALIDATED] [datetime] NOT NULL, [FORM] [image] NULL, [TYPE] [varchar] (50) NULL, [TITLE_TEXT] [varchar] (50) NULL, [TITLE_SEX] [varchar] (10) NULL, [TITLE_AGE] [varchar] (10) NULL, [TITLE_BEDNO] [varchar] (100) NULL, [IDS] [varchar] (200) NULL, [DONE] [tinyint] NULL, [DIAGNOSES] [varchar] (200) NULL, [SCOPE] [varchar] (500) NULL, [SHARE] [varchar] (500) NULL, [DATE_REGISTER] [datetime] NULL, [DATE_ARRIVE] [datetime] NULL, [DATE_SAVE] [datetime] NULL)";
-                else if(DatabaseVersion=="ORACLE") strSqlCmd = @"CREATE TABLE " + strCanceleTableName + @" (UHID varchar2 (50)  NOT NULL, DATE_VALIDATED date NOT NULL, FORM blob NULL, TYPE varchar2 (50)  NULL, TITLE_TEXT varchar2 (50)  NULL, TITLE_SEX varchar2 (10)  NULL, TITLE_AGE varchar2 (10)  NULL, TITLE_BEDNO varchar2 (100)  NULL, IDS varchar2 (200)  NULL, DONE number NULL, DIAGNOSES varchar2 (200)  NULL, SCOPE varchar2 (500)  NULL, ""SHARE"" varchar2 (500)  NULL, DATE_REGISTER date NULL, DATE_ARRIVE date NULL, DATE_SAVE date NULL)";
-                else if (DatabaseVersion == "SYBASE") strSqlCmd = @"CREATE TABLE [" + strCanceleTableName + @"] ([UHID] [varchar] (50) NOT NULL, [DATE_VALIDATED] [datetime] NOT NULL, [FORM] [image] NULL, [TYPE] [varchar] (50) NULL, [TITLE_TEXT] [varchar] (50) NULL, [TITLE_SEX] [varchar] (10) NULL, [TITLE_AGE] [varchar] (10) NULL, [TITLE_BEDNO] [varchar] (100) NULL, [IDS] [varchar] (200) NULL, [DONE] [tinyint] NULL, [DIAGNOSES] [varchar] (200) NULL, [SCOPE] [varchar] (500) NULL, [SHARE] [varchar] (500) NULL, [DATE_REGISTER] [datetime] NULL, [DATE_ARRIVE] [datetime] NULL, [DATE_SAVE] [datetime] NULL)";
+                if(DatabaseVersion=="SQL_SERVER")strSqlCmd = @"CREATE TABLE [" + strCanceledTableName + @"] ([UHID] [varchar] (50) NOT NULL, [DATE_VALIDATED] [datetime] NOT NULL, [FORM] [image] NULL, [TYPE] [varchar] (50) NULL, [TITLE_TEXT] [varchar] (50) NULL, [TITLE_SEX] [varchar] (10) NULL, [TITLE_AGE] [varchar] (10) NULL, [TITLE_BEDNO] [varchar] (100) NULL, [IDS] [varchar] (200) NULL, [DONE] [tinyint] NULL, [DIAGNOSES] [varchar] (200) NULL, [SCOPE] [varchar] (500) NULL, [SHARE] [varchar] (500) NULL, [DATE_REGISTER] [datetime] NULL, [DATE_ARRIVE] [datetime] NULL, [DATE_SAVE] [datetime] NULL)";
+                else if(DatabaseVersion=="ORACLE") strSqlCmd = @"CREATE TABLE " + strCanceledTableName + @" (UHID varchar2 (50)  NOT NULL, DATE_VALIDATED date NOT NULL, FORM blob NULL, TYPE varchar2 (50)  NULL, TITLE_TEXT varchar2 (50)  NULL, TITLE_SEX varchar2 (10)  NULL, TITLE_AGE varchar2 (10)  NULL, TITLE_BEDNO varchar2 (100)  NULL, IDS varchar2 (200)  NULL, DONE number NULL, DIAGNOSES varchar2 (200)  NULL, SCOPE varchar2 (500)  NULL, ""SHARE"" varchar2 (500)  NULL, DATE_REGISTER date NULL, DATE_ARRIVE date NULL, DATE_SAVE date NULL)";
+                else if (DatabaseVersion == "SYBASE") strSqlCmd = @"CREATE TABLE [" + strCanceledTableName + @"] ([UHID] [varchar] (50) NOT NULL, [DATE_VALIDATED] [datetime] NOT NULL, [FORM] [image] NULL, [TYPE] [varchar] (50) NULL, [TITLE_TEXT] [varchar] (50) NULL, [TITLE_SEX] [varchar] (10) NULL, [TITLE_AGE] [varchar] (10) NULL, [TITLE_BEDNO] [varchar] (100) NULL, [IDS] [varchar] (200) NULL, [DONE] [tinyint] NULL, [DIAGNOSES] [varchar] (200) NULL, [SCOPE] [varchar] (500) NULL, [SHARE] [varchar] (500) NULL, [DATE_REGISTER] [datetime] NULL, [DATE_ARRIVE] [datetime] NULL, [DATE_SAVE] [datetime] NULL)";
                 try
                 {
                     MyDbCom = new OleDbCommand(strSqlCmd, MyDbCon);
@@ -338,7 +338,7 @@ namespace GlobalService
             //SELECT UHID,DATE_VALIDATED,FORM,TITLE_TEXT,TITLE_SEX,TITLE_AGE,TITLE_BEDNO,IDS,DONE,DIAGNOSES,SCOPE,SHARE,DATE_REGISTER,DATE_ARRIVE,DATE_SAVE 
             //FROM HOSPITAL_2006 WHERE (UHID = ?) AND (DATE_VALIDATED = ?)
             strSqlCmd = "INSERT INTO {0} (UHID,DATE_VALIDATED,FORM,TITLE_TEXT,TITLE_SEX,TITLE_AGE,TITLE_BEDNO,IDS,DONE,DIAGNOSES,SCOPE,SHARE,DATE_REGISTER,DATE_ARRIVE,DATE_SAVE) SELECT UHID,DATE_VALIDATED,FORM,TITLE_TEXT,TITLE_SEX,TITLE_AGE,TITLE_BEDNO,IDS,DONE,DIAGNOSES,SCOPE,SHARE,DATE_REGISTER,DATE_ARRIVE,DATE_SAVE FROM {1} WHERE (UHID = ?) AND (DATE_VALIDATED = ?)";
-            strSqlCmd = String.Format(strSqlCmd, strCanceleTableName, strTableName);
+            strSqlCmd = String.Format(strSqlCmd, strCanceledTableName, strTableName);
             try
             {
                 //插入同表单据，与下面的删除一起提交；出错时关闭连接即回滚
@@ -425,7 +425,7 @@ namespace GlobalService
             SetCancel = new DataSet();
 
             string strSqlCmd = "";
-            string strCanceleTableName = "";
+            string strCanceledTableName = "";
             try
             {
                 MyDbCon = new OleDbConnection(strConn);
@@ -437,15 +437,15 @@ namespace GlobalService
                 return 1;
             }
 
-            if (RecordClassific == RecordType.CLINIC.ToString()) strCanceleTableName = "CLINIC_CANCELED";
-            else if (RecordClassific == RecordType.EMERGENCY.ToString()) strCanceleTableName = "EMERGENCY_CANCELED";
-            else if (RecordClassific == RecordType.HOSPITAL.ToString()) strCanceleTableName = "HOSPITAL_CANCELED";
-            else if (RecordClassific == RecordType.HEALTH.ToString()) strCanceleTableName = "HEALTH_CANCELED";
-            else if (RecordClassific == RecordType.MISCELLANEOUS.ToString()) strCanceleTableName = "MISCELLANEOUS_CANCELED";
-            else if (RecordClassific == RecordType.NURSE.ToString()) strCanceleTableName = "Nurse_CANCELED";
+            if (RecordClassific == RecordType.CLINIC.ToString()) strCanceledTableName = "CLINIC_CANCELED";
+            else if (RecordClassific == RecordType.EMERGENCY.ToString()) strCanceledTableName = "EMERGENCY_CANCELED";
+            else if (RecordClassific == RecordType.HOSPITAL.ToString()) strCanceledTableName = "HOSPITAL_CANCELED";
+            else if (RecordClassific == RecordType.HEALTH.ToString()) strCanceledTableName = "HEALTH_CANCELED";
+            else if (RecordClassific == RecordType.MISCELLANEOUS.ToString()) strCanceledTableName = "MISCELLANEOUS_CANCELED";
+            else if (RecordClassific == RecordType.NURSE.ToString()) strCanceledTableName = "Nurse_CANCELED";
 
             //Select UHID, DATE_VALIDATED, TYPE, TITLE_TEXT, TITLE_SEX, TITLE_AGE, TITLE_BEDNO, IDS, DONE, DIAGNOSES FROM HOSPITAL_CANCELED
-            strSqlCmd = String.Format("SELECT UHID, DATE_VALIDATED, TYPE, TITLE_TEXT, TITLE_SEX, TITLE_AGE, TITLE_BEDNO, IDS, DONE, DIAGNOSES, TYPE AS FIRST FROM {0} ORDER BY DATE_VALIDATED DESC", strCanceleTableName);
+            strSqlCmd = String.Format("SELECT UHID, DATE_VALIDATED, TYPE, TITLE_TEXT, TITLE_SEX, TITLE_AGE, TITLE_BEDNO, IDS, DONE, DIAGNOSES, TYPE AS FIRST FROM {0} ORDER BY DATE_VALIDATED DESC", strCanceledTableName);
             try
             {
                 MyDbCom = new OleDbCommand(strSqlCmd, MyDbCon);
@@ -455,9 +455,9 @@ namespace GlobalService
             }
             catch
             {
-                if(DatabaseVersion=="SQL_SERVER") strSqlCmd = @"CREATE TABLE [" + strCanceleTableName + @"] ([UHID] [varchar] (50) NOT NULL, [DATE_VALIDATED] [datetime] NOT NULL, [FORM] [image] NULL, [TYPE] [varchar] (50) NULL, [TITLE_TEXT] [varchar] (50) NULL, [TITLE_SEX] [varchar] (10) NULL, [TITLE_AGE] [varchar] (10) NULL, [TITLE_BEDNO] [varchar] (100) NULL, [IDS] [varchar] (200) NULL, [DONE] [tinyint] NULL, [DIAGNOSES] [varchar] (200) NULL, [SCOPE] [varchar] (500) NULL, [SHARE] [varchar] (500) NULL, [DATE_REGISTER] [datetime] NULL, [DATE_ARRIVE] [datetime] NULL, [DATE_SAVE] [datetime] NULL)";
-                else if(DatabaseVersion=="ORACLE") strSqlCmd = @"CREATE TABLE " + strCanceleTableName + @" (UHID varchar2 (50)  NOT NULL, DATE_VALIDATED date NOT NULL, FORM blob NULL, TYPE varchar2 (50)  NULL, TITLE_TEXT varchar2 (50)  NULL, TITLE_SEX varchar2 (10)  NULL, TITLE_AGE varchar2 (10)  NULL, TITLE_BEDNO varchar2 (100)  NULL, IDS varchar2 (200)  NULL, DONE number NULL, DIAGNOSES varchar2 (200)  NULL, SCOPE varchar2 (500)  NULL, ""SHARE"" varchar2 (500)  NULL, DATE_REGISTER date NULL, DATE_ARRIVE date NULL, DATE_SAVE date NULL)";
-                else if (DatabaseVersion == "SYBASE") strSqlCmd = @"CREATE TABLE [" + strCanceleTableName + @"] ([UHID] [varchar] (50) NOT NULL, [DATE_VALIDATED] [datetime] NOT NULL, [FORM] [image] NULL, [TYPE] [varchar] (50) NULL, [TITLE_TEXT] [varchar] (50) NULL, [TITLE_SEX] [varchar] (10) NULL, [TITLE_AGE] [varchar] (10) NULL, [TITLE_BEDNO] [varchar] (100) NULL, [IDS] [varchar] (200) NULL, [DONE] [tinyint] NULL, [DIAGNOSES] [varchar] (200) NULL, [SCOPE] [varchar] (500) NULL, [SHARE] [varchar] (500) NULL, [DATE_REGISTER] [datetime] NULL, [DATE_ARRIVE] [datetime] NULL, [DATE_SAVE] [datetime] NULL)";
+                if(DatabaseVersion=="SQL_SERVER") strSqlCmd = @"CREATE TABLE [" + strCanceledTableName + @"] ([UHID] [varchar] (50) NOT NULL, [DATE_VALIDATED] [datetime] NOT NULL, [FORM] [image] NULL, [TYPE] [varchar] (50) NULL, [TITLE_TEXT] [varchar] (50) NULL, [TITLE_SEX] [varchar] (10) NULL, [TITLE_AGE] [varchar] (10) NULL, [TITLE_BEDNO] [varchar] (100) NULL, [IDS] [varchar] (200) NULL, [DONE] [tinyint] NULL, [DIAGNOSES] [varchar] (200) NULL, [SCOPE] [varchar] (500) NULL, [SHARE] [varchar] (500) NULL, [DATE_REGISTER] [datetime] NULL, [DATE_ARRIVE] [datetime] NULL, [DATE_SAVE] [datetime] NULL)";
+                else if(DatabaseVersion=="ORACLE") strSqlCmd = @"CREATE TABLE " + strCanceledTableName + @" (UHID varchar2 (50)  NOT NULL, DATE_VALIDATED date NOT NULL, FORM blob NULL, TYPE varchar2 (50)  NULL, TITLE_TEXT varchar2 (50)  NULL, TITLE_SEX varchar2 (10)  NULL, TITLE_AGE varchar2 (10)  NULL, TITLE_BEDNO varchar2 (100)  NULL, IDS varchar2 (200)  NULL, DONE number NULL, DIAGNOSES varchar2 (200)  NULL, SCOPE varchar2 (500)  NULL, ""SHARE"" varchar2 (500)  NULL, DATE_REGISTER date NULL, DATE_ARRIVE date NULL, DATE_SAVE date NULL)";
+                else if (DatabaseVersion == "SYBASE") strSqlCmd = @"CREATE TABLE [" + strCanceledTableName + @"] ([UHID] [varchar] (50) NOT NULL, [DATE_VALIDATED] [datetime] NOT NULL, [FORM] [image] NULL, [TYPE] [varchar] (50) NULL, [TITLE_TEXT] [varchar] (50) NULL, [TITLE_SEX] [varchar] (10) NULL, [TITLE_AGE] [varchar] (10) NULL, [TITLE_BEDNO] [varchar] (100) NULL, [IDS] [varchar] (200) NULL, [DONE] [tinyint] NULL, [DIAGNOSES] [varchar] (200) NULL, [SCOPE] [varchar] (500) NULL, [SHARE] [varchar] (500) NULL, [DATE_REGISTER] [datetime] NULL, [DATE_ARRIVE] [datetime] NULL, [DATE_SAVE] [datetime] NULL)";
                 try
                 {
                     MyDbCom = new OleDbCommand(strSqlCmd, MyDbCon);
@@ -505,7 +505,7 @@ namespace GlobalService
             string strYear = "";
             string strSqlCmd = "";
             string strTableName = "";
-            string strCanceleTableName = "";
+            string strCanceledTableName = "";
             OleDbParameter olePara = null;
             OleDbTransaction MyDbTrans = null;
             try
@@ -533,37 +533,37 @@ namespace GlobalService
             if (RecordClassific == RecordType.CLINIC.ToString())
             {
                 strTableName = "CLINIC_" + strYear;
-                strCanceleTableName = "CLINIC_CANCELED";
+                strCanceledTableName = "CLINIC_CANCELED";
             }
             else if (RecordClassific == RecordType.EMERGENCY.ToString())
             {
                 strTableName = "EMERGENCY_" + strYear;
-                strCanceleTableName = "EMERGENCY_CANCELED";
+                strCanceledTableName = "EMERGENCY_CANCELED";
             }
             else if (RecordClassific == RecordType.HOSPITAL.ToString())
             {
                 strTableName = "HOSPITAL_" + strYear;
-                strCanceleTableName = "HOSPITAL_CANCELED";
+                strCanceledTableName = "HOSPITAL_CANCELED";
             }
             else if (RecordClassific == RecordType.HEALTH.ToString())
             {
                 strTableName = "HEALTH_" + strYear;
-                strCanceleTableName = "HEALTH_CANCELED";
+                strCanceledTableName = "HEALTH_CANCELED";
             }
             else if (RecordClassific == RecordType.MISCELLANEOUS.ToString())
             {
                 strTableName = "MISCELLANEOUS_" + strYear;
-                strCanceleTableName = "MISCELLANEOUS_CANCELED";
+                strCanceledTableName = "MISCELLANEOUS_CANCELED";
             }
             else if (RecordClassific == RecordType.NURSE.ToString())
             {
                 strTableName = "Nurse_" + strYear;
-                strCanceleTableName = "Nurse_CANCELED";
+                strCanceledTableName = "Nurse_CANCELED";
             }
 
             //insert from到相应的单据账户
             strSqlCmd = "INSERT INTO {0} (UHID,DATE_VALIDATED,FORM,TITLE_TEXT,TITLE_SEX,TITLE_AGE,TITLE_BEDNO,IDS,DONE,DIAGNOSES,SCOPE,SHARE,DATE_REGISTER,DATE_ARRIVE,DATE_SAVE) SELECT UHID,DATE_VALIDATED,FORM,TITLE_TEXT,TITLE_SEX,TITLE_AGE,TITLE_BEDNO,IDS,DONE,DIAGNOSES,SCOPE,SHARE,DATE_REGISTER,DATE_ARRIVE,DATE_SAVE FROM {1} WHERE (UHID = ?) AND (DATE_VALIDATED = ?)";
-            strSqlCmd = String.Format(strSqlCmd, strTableName, strCanceleTableName);
+            strSqlCmd = String.Format(strSqlCmd, strTableName, strCanceledTableName);
             try
             {
                 //插入同表单据，与下面的删除一起提交；出错时关闭连接即回滚
@@ -582,7 +582,7 @@ namespace GlobalService
 
                 //删除取消账户中的相关单据
                 strSqlCmd = "DELETE FROM {0} WHERE (UHID = ?) AND (DATE_VALIDATED = ?)";
-                strSqlCmd = String.Format(strSqlCmd, strCanceleTableName);
+                strSqlCmd = String.Format(strSqlCmd, strCanceledTableName);
                 //创建执行命令
                 MyDbCom = new OleDbCommand(strSqlCmd, MyDbCon);
                 MyDbCom.Transaction = MyDbTrans;

@@ -149,7 +149,7 @@ namespace GlobalService
 
 
 		public  SecurityContext secureCtx;
-		private GlobalService.MiddleServer.Service midllserver;
+		private GlobalService.MiddleServer.Service middleServer;
 		private string strHisIP ;
 		private string HISQueryInterfaceVersion ;
 		private string HISQueryWebIP ;
@@ -596,9 +596,9 @@ namespace GlobalService
 			}
 			
 			OleDbCommand ApplyCmd = new OleDbCommand(sqlCmdString, cn_forOpen);
-			OleDbParameter ApplyParaIp = new OleDbParameter("@ParaUsername", OleDbType.VarWChar);
-			ApplyParaIp.Value = UserName;
-			ApplyCmd.Parameters.Add(ApplyParaIp);
+			OleDbParameter ApplyParaUsername = new OleDbParameter("@ParaUsername", OleDbType.VarWChar);
+			ApplyParaUsername.Value = UserName;
+			ApplyCmd.Parameters.Add(ApplyParaUsername);
 			DataTable dt = new DataTable();
 			OleDbDataAdapter da = new OleDbDataAdapter(ApplyCmd);
 			try
