@@ -52,8 +52,7 @@ namespace GlobalService
             catch (Exception ex)
             {
                 DbConnectionClose(DbConnection, DbCommand, null);
-                string temp = "SavePaths-->" + ex.ToString();
-                WriteError(temp);
+                WriteError("SavePaths-->" + ex.ToString());
                 return 3;
             }
 
@@ -75,8 +74,7 @@ namespace GlobalService
             catch (Exception ex)
             {
                 DbConnectionClose(DbConnection, DbCommand, null);
-                string temp = "SavePaths-->" + ex.ToString();
-                WriteError(temp);
+                WriteError("SavePaths-->" + ex.ToString());
                 return 1;
             }
             // This lookup decides between UPDATE and INSERT. A row matches on either key pair
@@ -342,8 +340,7 @@ namespace GlobalService
                 catch (Exception ex)
                 {
                     DbConnectionClose(DbConnection, DbCommand, null);
-                    string temp = "SavePaths-->" + ex.ToString();
-                    WriteError(temp);
+                    WriteError("SavePaths-->" + ex.ToString());
                     return 2;
                 }
 
@@ -433,11 +430,6 @@ namespace GlobalService
             // year branch is never taken.
             bool isOnline = true;
 
-            string strFormat = string.Empty;
-            string strFormatVar = string.Empty;
-            string strNoFormat = string.Empty;
-            string strCountShow = string.Empty;
-
             XmlDocument xmlDoc = new XmlDocument();
             XmlDocument xmlDocD = new XmlDocument();
             XmlDocument xmlDocV = new XmlDocument();
@@ -458,8 +450,7 @@ namespace GlobalService
             catch (Exception ex)
             {
                 DbConnectionClose(DbConnection, DbCommand, null);
-                string temp = "PathsInit-->" + ex.ToString();
-                WriteError(temp);
+                WriteError("PathsInit-->" + ex.ToString());
                 return 3;
             }
 
@@ -483,8 +474,7 @@ namespace GlobalService
             catch (Exception ex)
             {
                 DbConnectionClose(DbConnection, DbCommand, null);
-                string temp = "PathsInit-->" + ex.ToString();
-                WriteError(temp);
+                WriteError("PathsInit-->" + ex.ToString());
                 return 2;
             }
             if (DatabaseVersion == "SYBASE")
@@ -520,8 +510,7 @@ namespace GlobalService
             catch (Exception ex)
             {
                 DbConnectionClose(DbConnection, DbCommand, null);
-                string temp = "PathsInit-->" + ex.ToString();
-                WriteError(temp);
+                WriteError("PathsInit-->" + ex.ToString());
                 return 4;
             }
 
@@ -579,8 +568,7 @@ namespace GlobalService
             catch (Exception ex)
             {
                 DbConnectionClose(DbConnection, DbCommand, null);
-                string temp = "PathsInit-->" + ex.ToString();
-                WriteError(temp);
+                WriteError("PathsInit-->" + ex.ToString());
                 return 3;
             }
             WriteError("未找到相关病历:" + ids + "|" + dateReg);
@@ -598,13 +586,7 @@ namespace GlobalService
                 return 15;
 
             string preTblName = "CLINICAL_";
-            string strFormat = string.Empty;
-            string strFormatVar = string.Empty;
-            string strNoFormat = string.Empty;
-            string strCountShow = string.Empty;
 
-            XmlDocument xmlDoc = new XmlDocument();
-            XmlDocument xmlDocV = new XmlDocument();
             XmlDocument xmlDocA = new XmlDocument();
 
             OleDbConnection DbConnection = null;
@@ -626,8 +608,7 @@ namespace GlobalService
             catch (Exception ex)
             {
                 DbConnectionClose(DbConnection, DbCommand, null);
-                string temp = "PathsSaveAdvice-->" + ex.ToString();
-                WriteError(temp);
+                WriteError("PathsSaveAdvice-->" + ex.ToString());
                 return 2;
             }
             if (DatabaseVersion == "SYBASE")

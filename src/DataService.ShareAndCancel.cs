@@ -68,8 +68,7 @@ namespace GlobalService
             {
                 strSql = "UPDATE " + DBNameString + @" SET SHARE='" + strSharer + @"' WHERE UHID='" + strUHID + @"' AND DATE_VALIDATED='" + strValidated + @"'";
             }
-            sqlReturn = CommonSql(strSql, ref ds);
-            return sqlReturn;
+            return CommonSql(strSql, ref ds);
 
         }
 
@@ -93,7 +92,6 @@ namespace GlobalService
             int intReturn=InnerLogin(ref dbSource, ref dbUid, ref dbPwd);
             if (intReturn!=0) return intReturn;
 
-            XmlNode nodeCurrentDriver = null;
             string strConn = string.Empty;
             string strSql = string.Empty;
             string strSqlType = string.Empty;
@@ -111,12 +109,11 @@ namespace GlobalService
 
             try
             {
-                nodeCurrentDriver = nodeDriver;
-                strConn = nodeCurrentDriver.SelectSingleNode(".//Segment[@Name='连接串']").InnerText;
-                strServerType = nodeCurrentDriver.SelectSingleNode(".//Segment[@Name='服务器类型']").InnerText;
-                strSql = nodeCurrentDriver.SelectSingleNode(".//Segment[@Name='" + itemName.Trim() + "']//Item[@Name='SQL']").InnerText;
-                strSqlType = ((XmlAttribute)(nodeCurrentDriver.SelectSingleNode(".//Segment[@Name='" + itemName.Trim() + "']").Attributes["Type"])).Value;
-                strParameter = nodeCurrentDriver.SelectSingleNode(".//Segment[@Name='" + itemName.Trim() + "']/Item[@Name='参数']").InnerText;
+                strConn = nodeDriver.SelectSingleNode(".//Segment[@Name='连接串']").InnerText;
+                strServerType = nodeDriver.SelectSingleNode(".//Segment[@Name='服务器类型']").InnerText;
+                strSql = nodeDriver.SelectSingleNode(".//Segment[@Name='" + itemName.Trim() + "']//Item[@Name='SQL']").InnerText;
+                strSqlType = nodeDriver.SelectSingleNode(".//Segment[@Name='" + itemName.Trim() + "']").Attributes["Type"].Value;
+                strParameter = nodeDriver.SelectSingleNode(".//Segment[@Name='" + itemName.Trim() + "']/Item[@Name='参数']").InnerText;
                 strParameter = strParameter.Replace("{", "");
                 strParameter = strParameter.Replace("}", "");
                 argsArray = strParameter.Split(',');

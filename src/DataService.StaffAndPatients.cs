@@ -66,7 +66,7 @@ namespace GlobalService
             XmlNode serverOption = ServiceOptions();
             if (serverOption.Attributes["Security.InnerPassword"] != null)
             {
-                strInnerPassword = ((XmlNode)serverOption.Attributes["Security.InnerPassword"]).Value;
+                strInnerPassword = serverOption.Attributes["Security.InnerPassword"].Value;
             }
 			if(strPassword =="")
                 strSql = "SELECT * FROM MEDIC_BASE WHERE USERNAME=? and (PASSWORD IS NULL OR PASSWORD='')";

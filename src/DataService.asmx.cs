@@ -752,9 +752,7 @@ namespace GlobalService {
 					sSQL="UPDATE " + TableName + " SET TYPE='" + EscapeSqlText(DivisionDepartment) + "' WHERE UHID='" +
 						EscapeSqlText(DDUHID) + "' AND DATE_VALIDATED='" + EscapeSqlText(DDValidated) + "'";
 				}
-				int iReturn;
-				iReturn = CommonSql(sSQL, ref adoRst);
-				return iReturn;
+				return CommonSql(sSQL, ref adoRst);
 				#endregion
 		}
 		#endregion
