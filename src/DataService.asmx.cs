@@ -134,7 +134,7 @@ namespace GlobalService {
 				return 0;//没有指定的参数
 			string IDArguments="";
 			//合成检索字符串
-			if(Decoding.Length>=6) IDArguments+=","+ Decoding[4].Trim() + "," + Decoding[5].Trim() + ",";
+			if(Decoding.Length>=DefaultIDCount) IDArguments+=","+ Decoding[4].Trim() + "," + Decoding[5].Trim() + ",";
 			//为了防止两个都为空的情况
 			if (IDArguments==",,," || IDArguments==",0,0,")
 				return 0;
